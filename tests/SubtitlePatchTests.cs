@@ -31,8 +31,7 @@ public class SubtitlePatchTests
 
     private static void WriteScript(string name)
     {
-        string data = TestHost.NewDataFolder();
-        TestHost.Write(data, "Subtitles/" + name + ".ass", Script);
+        TestHost.NewDataFolder("Subtitles/" + name + ".ass", Script);
         StandIn.SetScreenSize(320, 180);
     }
 
@@ -71,6 +70,21 @@ public class SubtitlePatchTests
         StandIn.RunFrame();
         Assert.True(overlay == null);
         Assert.Null(Overlay("opening"));
+    }
+
+    [Fact]
+    public void PackageSubtitleIsTakenBeforeTheLooseFolder()
+    {
+        TestHost.NewDataFolder(
+            "Packages/base/subtitles/ending.ass", Script.Replace("0:00:00.50,0:00:01.50", "0:00:09.00,0:00:09.50"),
+            "Packages/patch/Subtitles/Ending.ass", Script,
+            "Subtitles/ending.ass", Script.Replace("0:00:00.50,0:00:01.50", "0:00:09.00,0:00:09.50"));
+        StandIn.SetScreenSize(320, 180);
+        ClockPlane plane = new ClockPlane { current = 1.0 };
+        RuntimePatch.AttachMovieSubtitle(plane, "ending.mp4", 0);
+        Assert.True(TestHost.RunUntil(() => Visible(Overlay("ending"))));
+        RuntimePatch.DetachMovieSubtitle(plane);
+        StandIn.RunFrame();
     }
 
     [Fact]

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Reflection;
 using System.Threading;
 using UnityEngine;
 
@@ -8,13 +9,64 @@ using UnityEngine;
 
 internal static class TestHost
 {
-    /// <summary>A fresh data folder set as Application.dataPath.</summary>
-    public static string NewDataFolder()
+    /// <summary>
+    /// A fresh data folder set as Application.dataPath, with fresh PlayerPrefs, the given files
+    /// (relative path, text) and the packages mounted anew from it.
+    /// </summary>
+    public static string NewDataFolder(params string[] files)
     {
         string path = Path.Combine(Path.GetTempPath(), "dalra-tests", Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(path);
         StandIn.SetDataPath(path);
+        StandIn.SetPersistentDataPath(Path.Combine(path, "persistent"));
+        for (int i = 0; i + 1 < files.Length; i += 2)
+            Write(path, files[i], files[i + 1]);
+        ResetSingleton<DalraDor.File.PackageManager>();
         return path;
+    }
+
+    public static void ResetSingleton<T>() where T : class, new()
+    {
+        typeof(SingletonClass<T>).GetField("instance", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+    }
+
+    /// <summary>Sets the named static fields of a type (name, value pairs) back to a start state.</summary>
+    public static void SetStatics(Type type, params object[] pairs)
+    {
+        for (int i = 0; i + 1 < pairs.Length; i += 2)
+            type.GetField((string)pairs[i], BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, pairs[i + 1]);
+    }
+
+    public static object CallPrivate(Type type, string method, params object[] args)
+    {
+        try
+        {
+            return type.GetMethod(method, BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, args);
+        }
+        catch (TargetInvocationException ex)
+        {
+            throw ex.InnerException;
+        }
+    }
+
+    /// <summary>What Output has captured so far, while it runs.</summary>
+    public static StringWriter Captured;
+
+    /// <summary>What the action prints to the console.</summary>
+    public static string Output(Action action)
+    {
+        TextWriter original = Console.Out;
+        StringWriter capture = Captured = new StringWriter();
+        Console.SetOut(capture);
+        try
+        {
+            action();
+        }
+        finally
+        {
+            Console.SetOut(original);
+        }
+        return capture.ToString();
     }
 
     public static void Write(string root, string relativePath, string text)

@@ -16,6 +16,7 @@ using UnityEngine.UI;
 using File = System.IO.File;
 using Path = System.IO.Path;
 using UnityCamera = UnityEngine.Camera;
+using Debug = UnityEngine.Debug;
 
 namespace LXGWRuntimeFontPatch
 {
@@ -65,7 +66,8 @@ namespace LXGWRuntimeFontPatch
 
         private const string AppId = "org.eu.misalix.untri_chs";
         private const string VersionFileName = "patch-version.txt";
-        private const string CheckEndpoint =
+        private static readonly string CheckEndpoint =
+            Environment.GetEnvironmentVariable("PATCH_UPDATE_ENDPOINT") ??
             "https://update.misalix.example/api/v1/updateCheck/check";
         private const string EnabledKey = "UnravelTrigger.PatchUpdateCheckEnabled";
 

@@ -112,6 +112,14 @@ namespace UnityEngine
             get { return data; }
             internal set { data = value; }
         }
+
+        public static string persistentDataPath { get; internal set; } = Path.Combine(Directory.GetCurrentDirectory(), "PersistentData");
+
+        /// <summary>Nothing opens here: the URL is printed.</summary>
+        public static void OpenURL(string url)
+        {
+            Console.WriteLine("OpenURL: " + url);
+        }
     }
 
     public static class Resources

@@ -159,9 +159,13 @@ namespace UnityEngine
                 if (components.Count > 0 && transform is RectTransform)
                     return transform;
             }
-            else if (type.IsDefined(typeof(RequireRectTransformAttribute), true) && !(transform is RectTransform))
+            else
             {
-                AddComponentOfType(typeof(RectTransform));
+                foreach (RequireComponent required in type.GetCustomAttributes(typeof(RequireComponent), true))
+                {
+                    if (GetComponent(required.m_Type0) == null)
+                        AddComponentOfType(required.m_Type0);
+                }
             }
 
             Component component = (Component)Activator.CreateInstance(type, true);
@@ -240,10 +244,16 @@ namespace UnityEngine
         }
     }
 
-    /// <summary>Marks the UI components that Unity gives a RectTransform.</summary>
-    [AttributeUsage(AttributeTargets.Class, Inherited = true)]
-    internal sealed class RequireRectTransformAttribute : Attribute
+    /// <summary>The components that Unity adds along with the one that carries it.</summary>
+    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true, Inherited = true)]
+    public sealed class RequireComponent : Attribute
     {
+        public readonly Type m_Type0;
+
+        public RequireComponent(Type requiredComponent)
+        {
+            m_Type0 = requiredComponent;
+        }
     }
 
     public class Component : Object
@@ -427,7 +437,6 @@ namespace UnityEngine
         public static void RunFrame()
         {
             Time.Advance(FrameSeconds);
-            FrameStarted?.Invoke();
             foreach (MonoBehaviour behaviour in Behaviours.ToArray())
             {
                 if (behaviour.destroyed || !behaviour.isActiveAndEnabled)
@@ -460,9 +469,6 @@ namespace UnityEngine
                 RunFrame();
         }
 
-        /// <summary>Called at the start of every frame, before the behaviours (input uses it).</summary>
-        internal static event Action FrameStarted;
-
         public static void SetScreenSize(int width, int height)
         {
             Screen.width = width;
@@ -472,6 +478,23 @@ namespace UnityEngine
         public static void SetDataPath(string dataPath)
         {
             Application.dataPath = dataPath;
+        }
+
+        /// <summary>Sets the persistent data path; PlayerPrefs are read again from there.</summary>
+        public static void SetPersistentDataPath(string path)
+        {
+            Application.persistentDataPath = path;
+            PlayerPrefs.Reload();
+        }
+
+        public static void PressKey(UnityEngine.InputSystem.Key key)
+        {
+            UnityEngine.InputSystem.Keyboard.current[key].Press(Time.frameCount + 1);
+        }
+
+        public static void ReleaseKey(UnityEngine.InputSystem.Key key)
+        {
+            UnityEngine.InputSystem.Keyboard.current[key].Release();
         }
 
         internal static void Step(Coroutine coroutine)

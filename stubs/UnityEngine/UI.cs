@@ -8,7 +8,7 @@ namespace UnityEngine
         WorldSpace,
     }
 
-    [RequireRectTransform]
+    [RequireComponent(typeof(RectTransform))]
     public sealed class Canvas : Behaviour
     {
         public RenderMode renderMode { get; set; }
@@ -44,7 +44,7 @@ namespace UnityEngine.UI
     {
     }
 
-    [RequireRectTransform]
+    [RequireComponent(typeof(RectTransform))]
     public abstract class Graphic : Behaviour
     {
         public bool raycastTarget { get; set; } = true;
