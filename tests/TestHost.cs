@@ -25,6 +25,27 @@ internal static class TestHost
         return path;
     }
 
+    public static readonly string GameData = Path.Combine(AppContext.BaseDirectory, "GameData");
+
+    /// <summary>
+    /// Starts the game (its DalraDor MonoBehaviour) anew on a data folder, the sample data by
+    /// default, with fresh saves: every object of an earlier game is gone and its services are
+    /// made again.
+    /// </summary>
+    public static DalraDor.DalraDor StartGame(string dataFolder = null)
+    {
+        foreach (GameObject obj in Resources.FindObjectsOfTypeAll<GameObject>())
+            UnityEngine.Object.DestroyImmediate(obj);
+        NewDataFolder();
+        StandIn.SetDataPath(dataFolder ?? GameData);
+        StandIn.SetScreenSize(1920, 1080);
+        ResetSingleton<DalraDor.File.PackageManager>();
+        ResetSingleton<DalraDor.Emote.EmoteConfig>();
+        ResetSingleton<DalraDor.SystemData>();
+        ResetSingleton<DalraDor.Config.ConfigData>();
+        return DalraDor.DalraDor.Instance;
+    }
+
     public static void ResetSingleton<T>() where T : class, new()
     {
         typeof(SingletonClass<T>).GetField("instance", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);

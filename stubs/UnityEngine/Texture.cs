@@ -71,5 +71,20 @@ namespace UnityEngine
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false)
         {
         }
+
+        /// <summary>
+        /// Takes a PNG file: its size is read from the header and its bytes are kept as given (no
+        /// pixels are decoded). Anything else is refused.
+        /// </summary>
+        public bool LoadImage(byte[] image)
+        {
+            byte[] signature = { 0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A };
+            if (image == null || image.Length < 24 || !image.AsSpan(0, 8).SequenceEqual(signature))
+                return false;
+            width = System.Buffers.Binary.BinaryPrimitives.ReadInt32BigEndian(image.AsSpan(16, 4));
+            height = System.Buffers.Binary.BinaryPrimitives.ReadInt32BigEndian(image.AsSpan(20, 4));
+            data = (byte[])image.Clone();
+            return true;
+        }
     }
 }

@@ -24,6 +24,11 @@ namespace UnityEngine
             get { return new Vector2(1f, 1f); }
         }
 
+        public static Vector2 operator /(Vector2 a, float d)
+        {
+            return new Vector2(a.x / d, a.y / d);
+        }
+
         public override string ToString()
         {
             return "(" + x.ToString("F2") + ", " + y.ToString("F2") + ")";
@@ -107,6 +112,11 @@ namespace UnityEngine
             this.y = y;
             this.width = width;
             this.height = height;
+        }
+
+        public static Rect zero
+        {
+            get { return new Rect(0f, 0f, 0f, 0f); }
         }
 
         public bool Equals(Rect other)

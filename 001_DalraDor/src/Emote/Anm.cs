@@ -312,9 +312,9 @@ namespace DalraDor.Emote
                             }
                             else
                             {
-                                // STEP holds the value of the current pattern; LINEAR blends
+                                // FIX holds the value of the current pattern; LINEAR blends
                                 // toward the next. Any other INTER value writes 0.
-                                if (n.lip.inter == Chain.INTER.STEP)
+                                if (n.lip.inter == Chain.INTER.FIX)
                                 {
                                     v = n._pattern_start;
                                 }

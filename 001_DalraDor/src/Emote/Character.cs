@@ -1826,6 +1826,7 @@ public Character(int deffade, InerSpline spline, int w, int h)
 			asset.rawFileImage = fileList[0];
 			asset.textures = motList[0].texList;
 			lpPlayer.LoadData(asset, null);
+			lpObject = motList[0];
 
 			ChangeTone(motList);
 			ChangeColor(motList);

@@ -23,9 +23,9 @@ namespace DalraDor.Emote
 			[ProtoBuf.ProtoMember(1)]
 			public string name;
 			[ProtoBuf.ProtoMember(2)]
-			public List<DifVarSet>	ds;
+			public List<DifVarSet>	ds = new List<DifVarSet>();
 			[ProtoBuf.ProtoMember(3)]
-			public List<DifVarSet>	shift;
+			public List<DifVarSet>	shift = new List<DifVarSet>();
 			[ProtoBuf.ProtoMember(4)]
 			public bool def;
 		}
@@ -38,11 +38,11 @@ namespace DalraDor.Emote
 			[ProtoBuf.ProtoMember(3)]
 			public int patternidx;
 			[ProtoBuf.ProtoMember(4)]
-			public Chain chain;
+			public Chain chain = new Chain();
 			/// <summary>
 			/// This is not a proto member, so the patterns are not part of the serialized data.
 			/// </summary>
-			public Dictionary<string, DifInfo.DifPattern> pattern;
+			public Dictionary<string, DifInfo.DifPattern> pattern = new Dictionary<string, DifInfo.DifPattern>();
 		}
 		
 		[ProtoBuf.ProtoContract]
@@ -578,7 +578,22 @@ namespace DalraDor.Emote
 		{
 			// The order matters. Places must exist before patterns, chains and attributes refer to
 			// them, and patterns must exist before pattern_shift attaches to them. Any parse
-			// failure throws instead of returning false.
+			// failure throws instead of returning false. The readers fill these, so they start empty.
+			defVal = new List<DefVal>();
+			difPlace = new Dictionary<int, DifPlace>();
+			VarList = new HashSet<string>();
+			lpIner = new Inertia();
+			Same = new Same { sameMap = new Dictionary<string, List<float>>() };
+			Start = new Start { startMap = new Dictionary<string, List<Start.Prm>>() };
+			Smooth = new HashSet<string>();
+			Attribute = new Dictionary<int, AttPt>();
+			tblBlink = new Dictionary<int, List<Blink>>();
+			tblLipTable = new Dictionary<int, List<LipTable>>();
+			tblLipFlow = new Dictionary<int, List<LipFlow>>();
+			GroupMap = new Dictionary<string, int>();
+			GroupInertia = new List<string>();
+			lpWaiting = new Waiting();
+			lpClipper = new Clipper();
 			ReadPos(et);
 			ReadDefVal(et);
 			ReadDifPlace(et);

@@ -72,7 +72,7 @@ namespace DalraDor.Emote
                     if (kv.Value.file == "")
                     {
                         lpMotionView.Erase(kv.Key);
-                        lpMotionView.MakeBank(kv.Key);
+                        lpMotionView.MakeBank(kv.Key, 0);
                     }
                     else
                     {
@@ -128,7 +128,7 @@ namespace DalraDor.Emote
             }
 
             //まずは器を作る
-            if (lpMotionView.MakeBank(bank) == false)
+            if (lpMotionView.MakeBank(bank, 0) == false)
             {
                 // No BANKINFO is stored when the view cannot make the bank, so later calls for
                 // that number find nothing.
@@ -171,7 +171,7 @@ namespace DalraDor.Emote
                 if(string.IsNullOrEmpty(file))
                 {
                     lpMotionView.Erase(bank);
-                    lpMotionView.MakeBank(bank);
+                    lpMotionView.MakeBank(bank, 0);
                 }
                 else
                 {

@@ -83,7 +83,7 @@ namespace DalraDor.Emote
             // The default body file must be set before ReadInfo, because ReadMotion uses it for
             // rows that have no fifth field.
             this.sDefBodyDif = defbody;
-            DalraDor.Script.ETLib et = new DalraDor.Script.ETLib();
+            ETLib et = new ETLib();
             // The result of the load is ignored, and ReadInfo always returns true.
             et.LoadFromFile(name);
             return ReadInfo(et);
@@ -95,7 +95,7 @@ namespace DalraDor.Emote
         public bool LoadFromMemory(string buff, string defbody)
         {
             this.sDefBodyDif = defbody;
-            DalraDor.Script.ETLib et = new DalraDor.Script.ETLib();
+            ETLib et = new ETLib();
             et.LoadFromMemory(buff);
             return ReadInfo(et);
         }
@@ -325,7 +325,7 @@ namespace DalraDor.Emote
         //============================================================================
         // [protected] ファイルから読み込む
         //============================================================================
-        bool ReadInfo(DalraDor.Script.ETLib et)
+        bool ReadInfo(ETLib et)
         {
             // キャラクター名取得
             ReadCharaName(et);
@@ -342,7 +342,7 @@ namespace DalraDor.Emote
         //============================================================================
         // [protected] キャラ名情報を取得
         //============================================================================
-        void ReadCharaName(DalraDor.Script.ETLib et)
+        void ReadCharaName(ETLib et)
         {
             string[] info;
             int line;
@@ -384,7 +384,7 @@ namespace DalraDor.Emote
         //============================================================================
         // [protected] ファイルから読み込む
         //============================================================================
-        void ReadMotion(DalraDor.Script.ETLib et)
+        void ReadMotion(ETLib et)
         {
             string[] info;
             int line;

@@ -160,7 +160,7 @@ namespace DalraDor.Emote
         public void LoadSetting(string filename)
         {
             // If the file fails to load, waitList is left as it was.
-            var et = new DalraDor.Script.ETLib();
+            var et = new ETLib();
             if (!et.LoadFromFile(filename))
             {
                 return;
@@ -479,7 +479,7 @@ namespace DalraDor.Emote
         //============================================================================
         // [protected] 範囲指定読み込み
         //============================================================================
-        int LoadSet(DalraDor.Script.ETLib et, int line, Set s)
+        int LoadSet(ETLib et, int line, Set s)
         {
             // Counts lines from the first line after the tag up to the next tag or the end of the
             // file, and returns that count so the caller can skip past the block.

@@ -1,0 +1,59 @@
+// Starts the game (part 001) in the Unity stand-in on the sample data, then drives its portraits
+// as the game's scripts would, printing what the E-mote player is given.
+using System;
+using System.IO;
+using System.Linq;
+using DalraDor.Emote;
+using DalraDor.Status;
+using Emote.Core;
+using UnityEngine;
+using Game = DalraDor.DalraDor;
+
+internal static class Program
+{
+    private static void Main()
+    {
+        StandIn.SetDataPath(Path.Combine(AppContext.BaseDirectory, "Data"));
+        StandIn.SetPersistentDataPath(Path.Combine(AppContext.BaseDirectory, "PersistentData"));
+        EmoteManager emote = Game.Instance.EmoteManager;
+
+        emote.Initialize(0);
+        emote.SetFile(0, "sample,01,1,1,1:0");
+        emote.SetParam(0, new CommonVisualStatus { Position = new Vector3(120f, -40f, 0f), Scale = new Vector3(0.8f, 0.8f, 1f) });
+        Frames(30);
+        Print(emote, "loaded");
+
+        emote.SetColorMode(0, EmoteManager.COLORMODE.COLOR_SEPIA);
+        Frames(1);
+        Print(emote, "sepia");
+
+        emote.SetFile(0, "sample,01,2,2,2:0");
+        Frames(1);
+        Print(emote, "new expression");
+
+        emote.SetBody(0, "2", true);
+        Frames(10);
+        Print(emote, "raising the arm, 10 frames in");
+        Frames(20);
+        Print(emote, "arm raised");
+
+        emote.PlayMotion(0, "wave");
+        Frames(2);
+        Print(emote, "motion wave");
+    }
+
+    private static void Frames(int count)
+    {
+        StandIn.RunFrames(count);
+    }
+
+    private static void Print(EmoteManager emote, string title)
+    {
+        EmotePlayer player = emote.GetPlayer(0).GetComponent<EmotePlayer>();
+        string variables = string.Join(", ", emote.GetCurrentVariables(0).Select(kv => kv.Key + "=" + kv.Value.ToString("0.##")));
+        Console.WriteLine(title + ": " + variables);
+        Console.WriteLine("    coord " + player.coord + " scale " + player.scale + " shown " + player.enabled +
+            " grayscale " + player.grayscale + " vertexColor " + player.vertexColor + " timelines normal/wave " +
+            player.IsTimelinePlaying("normal") + "/" + player.IsTimelinePlaying("wave"));
+    }
+}
