@@ -3,6 +3,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using DalraDor;
 using DalraDor.Emote;
 using DalraDor.Status;
 using Emote.Core;
@@ -40,6 +41,26 @@ internal static class Program
         emote.PlayMotion(0, "wave");
         Frames(2);
         Print(emote, "motion wave");
+
+        // Effects: blink is on by default; a one-second voice with lip data, a waiting motion,
+        // and a move that swings the hair's inertia.
+        emote.SetColorMode(0, EmoteManager.COLORMODE.COLOR_NORM);
+        emote.SetFile(0, "sample,01,1,1,1:0");
+        emote.AttachSoundID(0, 1);
+        AudioManager.Instance.Play(1, AudioClip.Create("voice", 44100, 1, 44100, false));
+        emote.SetAnmTable(0, null, null, null, string.Join("\n", Enumerable.Range(0, 60).Select(i => "0,0,0," + (i % 12 < 6 ? "0.9" : "0.2"))));
+        emote.PlayLip(0);
+        emote.WaitingMotion(0, "sway");
+        emote.SetParam(0, new CommonVisualStatus { Position = new Vector3(160f, -40f, 0f), Scale = new Vector3(0.8f, 0.8f, 1f) });
+        Console.WriteLine("frame  face_eye (blink)  face_lip (voice)  body_sway (waiting)  hair_x (inertia)");
+        EmotePlayer player = emote.GetPlayer(0).GetComponent<EmotePlayer>();
+        for (int frame = 1; frame <= 72; frame++)
+        {
+            Frames(1);
+            if (frame % 3 == 0)
+                Console.WriteLine(string.Format("{0,5}  {1,16:0.##}  {2,16:0.##}  {3,19:0.##}  {4,16:0.##}", frame,
+                    player.GetVariable("face_eye"), player.GetVariable("face_lip"), player.GetVariable("body_sway"), player.GetVariable("hair_x")));
+        }
     }
 
     private static void Frames(int count)

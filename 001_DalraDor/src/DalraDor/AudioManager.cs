@@ -27,10 +27,15 @@ namespace DalraDor
             return sources.TryGetValue(id, out AudioSource source) && source.isPlaying;
         }
 
-        /// <summary>Seconds played of the voice under the id; 0 when there is none.</summary>
+        /// <summary>
+        /// Seconds played of the voice under the id: a voice no longer playing counts as played
+        /// through; 0 when there is none.
+        /// </summary>
         public float GetPlayedTime(int id)
         {
-            return sources.TryGetValue(id, out AudioSource source) ? source.time : 0f;
+            if (!sources.TryGetValue(id, out AudioSource source) || source.clip == null)
+                return 0f;
+            return source.isPlaying ? source.time : source.clip.length;
         }
     }
 }

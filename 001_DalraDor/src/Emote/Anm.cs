@@ -943,6 +943,7 @@ namespace DalraDor.Emote
         {
             if (buff == null)
             {
+                lpMotLipCsv = null;
                 return false;
             }
 

@@ -91,9 +91,9 @@ namespace DalraDor.Emote
 			[ProtoBuf.ProtoMember(5)]
 			public int lv_max;
 			[ProtoBuf.ProtoMember(6)]
-			public List<float> pattern;
+			public List<float> pattern = new List<float>();
 			[ProtoBuf.ProtoMember(7)]
-			public List<LipFlow> flow;
+			public List<LipFlow> flow = new List<LipFlow>();
 		}
 
 		[ProtoBuf.ProtoMember(1)]
@@ -1075,6 +1075,8 @@ namespace DalraDor.Emote
 								it++;
 								continue;
 							}
+							// A row reads col, dif, pattern index, frames, check (nonzero: may end there).
+							table[i].flow.Add(new LipFlow { pattern = int.Parse(strs[2]), frame = float.Parse(strs[3]), check = int.Parse(strs[4]) != 0 });
 						}
 					}
 					it++;

@@ -35,7 +35,7 @@ namespace DalraDor.Emote
         public class SplineInfo
         {
             [ProtoMember(1)]
-            public List<SPoint> sp;
+            public List<SPoint> sp = new List<SPoint>();
         }
 
         [ProtoContract]
@@ -45,11 +45,11 @@ namespace DalraDor.Emote
             public bool loop;
 
             [ProtoMember(2)]
-            public Dictionary<string, SplineInfo> info;
+            public Dictionary<string, SplineInfo> info = new Dictionary<string, SplineInfo>();
         }
 
         [ProtoMember(1)]
-        public Dictionary<string, SplineData> splineData;
+        public Dictionary<string, SplineData> splineData = new Dictionary<string, SplineData>();
 
         [ProtoMember(2)]
         public string sInfoFile;

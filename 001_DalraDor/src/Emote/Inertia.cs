@@ -1405,8 +1405,8 @@ namespace DalraDor.Emote
 			float pos;
 			bool bRet = false;
 			// The loop runs until GetPos returns false, taking the i-th curve variable of the tag
-			// at the frame count since playback started.
-			for (int i=0; lpSpline.GetPos( sTag , i , out var , (float)nframe , out pos ); ++i) {
+			// (counted from 1, as GetPos counts) at the frame count since playback started.
+			for (int i=1; lpSpline.GetPos( sTag , i , out var , (float)nframe , out pos ); ++i) {
 				VarInertia.MATERIAL m = lpIner.GetMaterial( var );
 				if (m == null) {   // 無いので無効
 					continue;

@@ -534,7 +534,11 @@ namespace DalraDor.Emote
             ReadTagLine(et, "fade", values => { if (values.Length != 0) dwDefFadeFrame = int.Parse(values[0]); });
             ReadTagLine(et, "profilepath", values => { if (values.Length != 0) sProfilePath = values[0]; });
 
-            ReadTagBlock(et, "chheader", values => SingletonClass<EmoteConfig>.Instance.RegistCharacter(values[0]));
+            // The headers and labels are also kept in the lists that the serialized form carries.
+            characterHeader = new List<string>();
+            inertiaLevelLabel = new List<string>();
+            inertiaEnableLabel = new List<string>();
+            ReadTagBlock(et, "chheader", values => { SingletonClass<EmoteConfig>.Instance.RegistCharacter(values[0]); characterHeader.Add(values[0]); });
             // Each line overwrites the last, so the final body line wins. This must come before
             // the profile block, which passes sDefBodyInfo to each profile.
             ReadTagBlock(et, "body", values => sDefBodyInfo = values[0]);
@@ -580,8 +584,8 @@ namespace DalraDor.Emote
                 splineCount++;
             }
 
-            ReadTagBlock(et, "inertia_lv_label", values => SingletonClass<EmoteConfig>.Instance.ApendInertiaLevel(values[0]));
-            ReadTagBlock(et, "inertia_enable_label", values => SingletonClass<EmoteConfig>.Instance.ApendInertiaEnable(values[0]));
+            ReadTagBlock(et, "inertia_lv_label", values => { SingletonClass<EmoteConfig>.Instance.ApendInertiaLevel(values[0]); inertiaLevelLabel.Add(values[0]); });
+            ReadTagBlock(et, "inertia_enable_label", values => { SingletonClass<EmoteConfig>.Instance.ApendInertiaEnable(values[0]); inertiaEnableLabel.Add(values[0]); });
         }
 
         [ProtoContract()]

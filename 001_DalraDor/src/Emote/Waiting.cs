@@ -28,7 +28,7 @@ namespace DalraDor.Emote
         public class Area
         {
             [ProtoBuf.ProtoMember(1)]
-            public List<MM> m;
+            public List<MM> m = new List<MM>();
             [ProtoBuf.ProtoMember(2)]
             public int _id;
 
@@ -97,19 +97,19 @@ namespace DalraDor.Emote
         public class Set
         {
             [ProtoBuf.ProtoMember(1)]
-            public List<VarSet> varset;
+            public List<VarSet> varset = new List<VarSet>();
             [ProtoBuf.ProtoMember(2)]
-            public List<Area> _area_m;
+            public List<Area> _area_m = new List<Area>();
             [ProtoBuf.ProtoMember(3)]
-            public List<Area> _area_p;
+            public List<Area> _area_p = new List<Area>();
             [ProtoBuf.ProtoMember(4)]
-            public List<Area> _area_time;
+            public List<Area> _area_time = new List<Area>();
             [ProtoBuf.ProtoMember(5)]
-            public Dictionary<int, SyncParam> _id_m;
+            public Dictionary<int, SyncParam> _id_m = new Dictionary<int, SyncParam>();
             [ProtoBuf.ProtoMember(6)]
-            public Dictionary<int, SyncParam> _id_p;
+            public Dictionary<int, SyncParam> _id_p = new Dictionary<int, SyncParam>();
             [ProtoBuf.ProtoMember(7)]
-            public Dictionary<int, SyncParam> _id_time;
+            public Dictionary<int, SyncParam> _id_time = new Dictionary<int, SyncParam>();
         };
         //------------------------------------------------
         // 動作関数の種類
@@ -152,7 +152,7 @@ namespace DalraDor.Emote
         //------------------------------------------------
         // (保存項目)
         [ProtoBuf.ProtoMember(1)]
-        public Dictionary<string, Set> waitList;
+        public Dictionary<string, Set> waitList = new Dictionary<string, Set>();
         
         //============================================================================
         // [public] 設定を読み込む
@@ -181,8 +181,6 @@ namespace DalraDor.Emote
                     // Drops the first character of the tag token to form the key; waitList.Add
                     // throws if the same tag appears twice.
                     string tagName = tag[0].Substring(1);
-                    // Set's lists and dictionaries are not created here; LoadSet and the id pass
-                    // below need them to be non-null already.
                     var set = new Set();
                     line += 1;
                     // エリア指定の場合
@@ -215,9 +213,8 @@ namespace DalraDor.Emote
                 // the same random value; max counts the sharers.
                 for (int j = 0; j < v.varset.Count; j++)
                 {
-                    // One SyncParam is shared by the m, p and time branches below. If more than
-                    // one branch adds it, the same object is stored under several ids, and those
-                    // branches then overwrite each other's fields.
+                    // Each of the m, p and time branches below that adds an id adds a SyncParam of
+                    // its own.
                     var sp = new SyncParam();
                     var id = SearchArea(v._area_m, v.varset[j].m);
                     if (id != 0)
@@ -251,6 +248,7 @@ namespace DalraDor.Emote
                     {
                         v.varset[j].p._id = idp;
                         v._area_p.Add(v.varset[j].p);
+                        sp = new SyncParam();
                         sp.now = 0;
                         sp.max = 1;
                         sp.p = SelectArea(v.varset[j].p);
@@ -270,6 +268,7 @@ namespace DalraDor.Emote
                     {
                         v.varset[j].time._id = idt;
                         v._area_time.Add(v.varset[j].time);
+                        sp = new SyncParam();
                         sp.now = 0;
                         sp.max = 1;
                         sp.p = SelectArea(v.varset[j].time);
@@ -540,9 +539,9 @@ namespace DalraDor.Emote
                                     }
                                     else
                                     {
-                                        // Without a range2, m and p share one Area object, so the
-                                        // later _id assignment for p overwrites the one for m.
-                                        area2 = area1;
+                                        // Without a range2, p takes the same ranges as m, in an
+                                        // Area of its own so that each keeps its _id.
+                                        GetArea(pat[2], area2);
                                     }
                                     v.m = area1;
                                     v.p = area2;
