@@ -4,7 +4,10 @@ using System;
 using System.IO;
 using System.Linq;
 using DalraDor;
+using DalraDor.Develop;
 using DalraDor.Emote;
+using DalraDor.JsonDictionary;
+using DalraDor.Script;
 using DalraDor.Status;
 using Emote.Core;
 using UnityEngine;
@@ -61,6 +64,20 @@ internal static class Program
                 Console.WriteLine(string.Format("{0,5}  {1,16:0.##}  {2,16:0.##}  {3,19:0.##}  {4,16:0.##}", frame,
                     player.GetVariable("face_eye"), player.GetVariable("face_lip"), player.GetVariable("body_sway"), player.GetVariable("hair_x")));
         }
+
+        // Developer tools: a scene with its script and messages (the developer tool, when it runs,
+        // prints the scene select and step), the developer config, and the VRAM view's camera.
+        DevelopManager develop = Game.Instance.DevelopManager;
+        develop.DebugInfo.SetScriptScene("prologue", new ScriptTask("*start\nHello.\n*next\nGoodbye."));
+        develop.DebugInfo.AddMessageText("voice 1 playing");
+        develop.DebugInfo.SetScriptStep("next");
+        Console.Write("debug text:\n" + develop.DebugInfo.GetDebugText());
+        JsonObject files = (JsonObject)develop.DevelopConfig.ConfigData["ConfigFiles"];
+        Console.WriteLine("developer config: StartScene " + develop.DevelopConfig.ConfigData["StartScene"].RawText +
+            ", window.json Width " + ((JsonObject)files["window.json"])["Width"].RawText);
+        develop.VramView.Open();
+        Camera vram = Resources.FindObjectsOfTypeAll<Camera>().Single();
+        Console.WriteLine("VRAM view camera at " + vram.transform.position + ", orthographic size " + vram.orthographicSize);
     }
 
     private static void Frames(int count)

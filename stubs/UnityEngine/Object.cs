@@ -65,11 +65,17 @@ namespace UnityEngine
             return name + " (" + GetType().Name + ")";
         }
 
-        /// <summary>Destroyed at the end of the current frame, as Unity does.</summary>
+        /// <summary>
+        /// Destroyed at the end of the current frame, as Unity does. Finalizers call this from
+        /// another thread, so the list is locked.
+        /// </summary>
         public static void Destroy(Object obj)
         {
-            if (obj != null && !StandIn.PendingDestroy.Contains(obj))
-                StandIn.PendingDestroy.Add(obj);
+            lock (StandIn.PendingDestroy)
+            {
+                if (obj != null && !StandIn.PendingDestroy.Contains(obj))
+                    StandIn.PendingDestroy.Add(obj);
+            }
         }
 
         public static void DestroyImmediate(Object obj)
@@ -458,9 +464,14 @@ namespace UnityEngine
                 if (!coroutine.finished && coroutine.owner.gameObject.activeInHierarchy)
                     Step(coroutine);
             }
-            foreach (Object obj in PendingDestroy.ToArray())
+            Object[] ending;
+            lock (PendingDestroy)
+            {
+                ending = PendingDestroy.ToArray();
+                PendingDestroy.Clear();
+            }
+            foreach (Object obj in ending)
                 obj.DestroyNow();
-            PendingDestroy.Clear();
         }
 
         public static void RunFrames(int count)

@@ -190,7 +190,24 @@ namespace UnityEngine
         }
     }
 
+    public enum CameraClearFlags
+    {
+        Skybox = 1,
+        SolidColor = 2,
+        Depth = 3,
+        Nothing = 4,
+    }
+
     public class Camera : Behaviour
     {
+        public bool orthographic { get; set; }
+        public float orthographicSize { get; set; } = 5f;
+        public float aspect { get; set; } = 16f / 9f;
+        public Color backgroundColor { get; set; }
+        public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
+        public float nearClipPlane { get; set; } = 0.3f;
+        public float farClipPlane { get; set; } = 1000f;
+        public float depth { get; set; }
+        public Rect rect { get; set; } = new Rect(0f, 0f, 1f, 1f);
     }
 }

@@ -1,3 +1,4 @@
+using DalraDor.Develop;
 using DalraDor.Emote;
 using DalraDor.File;
 using UnityEngine;
@@ -15,6 +16,8 @@ namespace DalraDor
 
         public EmoteManager EmoteManager { get; private set; }
 
+        public DevelopManager DevelopManager { get; private set; }
+
         public static void Log(string message)
         {
             Debug.Log(message);
@@ -24,7 +27,10 @@ namespace DalraDor
         {
             FpsTimer = new FpsTimer();
             SingletonClass<PackageManager>.Instance.ToString();
+            Vector2 screen = SystemData.Instance.ScreenResolution;
+            SystemData.Instance.CurrentVram = new Vram { VramSize = new Vector2Int((int)screen.x, (int)screen.y) };
             EmoteManager = new EmoteManager();
+            DevelopManager = new DevelopManager();
         }
 
         private void Update()
@@ -79,9 +85,17 @@ namespace DalraDor
         }
     }
 
-    /// <summary>The screen the game draws for.</summary>
+    /// <summary>The screen the game draws for, and the VRAM it draws into (placed at VramBasePosition).</summary>
     public class SystemData : SingletonClass<SystemData>
     {
         public Vector2 ScreenResolution = new Vector2(Screen.width, Screen.height);
+        public Vram CurrentVram;
+        public Vector2 VramBasePosition;
+    }
+
+    /// <summary>A drawing surface of the game, in pixels.</summary>
+    public class Vram
+    {
+        public Vector2Int VramSize;
     }
 }

@@ -53,7 +53,7 @@ namespace DalraDor.Develop
                     // The lower-cased name is used for the checks and the read, but the key keeps
                     // the original file name.
                     string filepath = item.ToLower();
-                    if(filepath == ConfigFilesPath)
+                    if(filepath == DevelopConfigFilename)
                         continue;
 
                     if(Path.GetExtension(filepath) != ".json")

@@ -40,14 +40,33 @@ namespace DalraDor.File
             return null;
         }
 
-        private static string Locate(string root, string relativePath)
+        /// <summary>The names of a folder's files across the packages, each once (regardless of case).</summary>
+        public List<string> GetFileNames(string folder)
+        {
+            List<string> names = new List<string>();
+            foreach (string package in packages)
+            {
+                string found = Locate(package, folder, true);
+                if (found == null)
+                    continue;
+                foreach (string file in Directory.GetFiles(found))
+                {
+                    string name = Path.GetFileName(file);
+                    if (!names.Exists(n => string.Equals(n, name, StringComparison.OrdinalIgnoreCase)))
+                        names.Add(name);
+                }
+            }
+            return names;
+        }
+
+        private static string Locate(string root, string relativePath, bool folder = false)
         {
             string current = root;
             string[] parts = relativePath.Split(new[] { '/', '\\' }, StringSplitOptions.RemoveEmptyEntries);
             for (int i = 0; i < parts.Length; i++)
             {
                 string match = null;
-                IEnumerable<string> entries = i == parts.Length - 1 ? Directory.EnumerateFiles(current) : Directory.EnumerateDirectories(current);
+                IEnumerable<string> entries = i == parts.Length - 1 && !folder ? Directory.EnumerateFiles(current) : Directory.EnumerateDirectories(current);
                 foreach (string entry in entries)
                 {
                     if (string.Equals(Path.GetFileName(entry), parts[i], StringComparison.OrdinalIgnoreCase))
