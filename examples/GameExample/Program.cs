@@ -4,6 +4,7 @@ using System;
 using System.IO;
 using System.Linq;
 using DalraDor;
+using DalraDor.Controller;
 using DalraDor.Develop;
 using DalraDor.Emote;
 using DalraDor.JsonDictionary;
@@ -78,6 +79,18 @@ internal static class Program
         develop.VramView.Open();
         Camera vram = Resources.FindObjectsOfTypeAll<Camera>().Single();
         Console.WriteLine("VRAM view camera at " + vram.transform.position + ", orthographic size " + vram.orthographicSize);
+        develop.VramView.Close();
+
+        // Camera commands of the scripts: a plain camera that pans right, then back.
+        CameraController cameras = Game.Instance.CameraController;
+        cameras.CommandCreate("main 1");
+        cameras.CommandMotion("main 1", "pos 300 0 20; pos 0 0 20");
+        for (int frame = 10; frame <= 40; frame += 10)
+        {
+            Frames(10);
+            Camera main = Resources.FindObjectsOfTypeAll<Camera>().Single(c => c.gameObject.name == "Camera : main 1");
+            Console.WriteLine("camera main 1 after " + frame + " frames at " + main.transform.localPosition);
+        }
     }
 
     private static void Frames(int count)

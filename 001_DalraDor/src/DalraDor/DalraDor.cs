@@ -1,3 +1,4 @@
+using DalraDor.Controller;
 using DalraDor.Develop;
 using DalraDor.Emote;
 using DalraDor.File;
@@ -7,8 +8,8 @@ namespace DalraDor
 {
     /// <summary>
     /// The game's main MonoBehaviour and the start of part 001: it mounts the packages, creates the
-    /// game's services and its portrait layer, and runs them each frame. The game's scripts reach
-    /// the portraits through EmoteManager.
+    /// game's services, its portrait layer, developer tools and camera controller, and runs the
+    /// portraits and the cameras' motions each frame. The game's scripts reach them through it.
     /// </summary>
     public class DalraDor : SingletonMonoBehaviour<DalraDor>
     {
@@ -17,6 +18,8 @@ namespace DalraDor
         public EmoteManager EmoteManager { get; private set; }
 
         public DevelopManager DevelopManager { get; private set; }
+
+        public CameraController CameraController { get; private set; }
 
         public static void Log(string message)
         {
@@ -31,6 +34,7 @@ namespace DalraDor
             SystemData.Instance.CurrentVram = new Vram { VramSize = new Vector2Int((int)screen.x, (int)screen.y) };
             EmoteManager = new EmoteManager();
             DevelopManager = new DevelopManager();
+            CameraController = SingletonClass<CameraController>.Instance;
         }
 
         private void Update()
@@ -38,6 +42,11 @@ namespace DalraDor
             int frame = (int)FpsTimer.Update();
             EmoteManager.Exec(frame);
             EmoteManager.Draw((uint)frame);
+            foreach (CsCamera camera in CameraManager.Instance.Values)
+            {
+                camera.UpdateMotion(1);
+                camera.UpdateStatus();
+            }
         }
 
         private void OnDestroy()
