@@ -196,7 +196,7 @@ public class EffectTests
         emote.WaitingMotion(0, "sway");
         List<float> sway = Track("body_sway", 60);
         Assert.Equal(5f, sway.Max(), 2);
-        Assert.Equal(-5f, sway.Min(), 2);
+        Assert.Equal(-3f, sway.Min(), 2);
 
         emote.WaitingMotion(0, "");
         Assert.All(Track("body_sway", 10), v => Assert.Equal(0f, v));

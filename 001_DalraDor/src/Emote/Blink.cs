@@ -836,8 +836,8 @@ namespace DalraDor.Emote
         [ProtoBuf.ProtoContract]
         public class Set
         {
-            [ProtoBuf.ProtoMember(1)]
-            public float[] lv;
+            [ProtoBuf.ProtoMember(1, OverwriteList = true)]
+            public float[] lv = new float[6];
             [ProtoBuf.ProtoMember(2)]
             public int latency;
             [ProtoBuf.ProtoMember(3)]
