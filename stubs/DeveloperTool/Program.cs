@@ -1,9 +1,7 @@
 // Stand-in for the developer tool that the game's DevelopManager.Publish talks to: waits for the
-// game on 127.0.0.1 (UDP, port 52100 or the first argument) and prints each message it receives,
-// whose four fields are separated by tabs.
-//     DeveloperTool [port]
+// game on 127.0.0.1 (UDP, port 52100, DevelopManager.ToolPort) and prints each message it
+// receives, whose four fields are separated by tabs.
 using System;
-using System.Globalization;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -12,9 +10,9 @@ namespace DeveloperTool
 {
     public static class Program
     {
-        public static void Main(string[] args)
+        public static void Main()
         {
-            int port = args.Length > 0 ? int.Parse(args[0], CultureInfo.InvariantCulture) : 52100;
+            const int port = 52100;
             using (UdpClient listener = new UdpClient(new IPEndPoint(IPAddress.Loopback, port)))
             {
                 Console.WriteLine("Developer tool waiting on 127.0.0.1:" + port);
