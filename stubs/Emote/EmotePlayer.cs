@@ -17,16 +17,12 @@ namespace Emote.Core
     /// <summary>The plug-in's device; the stand-in has nothing to open.</summary>
     public class EmoteDeviceManager
     {
-        public bool IsLoaded { get; private set; }
-
         public void Load()
         {
-            IsLoaded = true;
         }
 
         public void Unload()
         {
-            IsLoaded = false;
         }
     }
 
@@ -59,11 +55,6 @@ namespace Emote.Core
         public int texHeight;
         public bool mapToRenderTexture;
         public TransformAlignment transformAlignment;
-
-        public bool IsLoaded
-        {
-            get { return asset != null; }
-        }
 
         public void LoadData(EmoteAsset emoteAsset, Action onLoaded)
         {

@@ -43,9 +43,5 @@ namespace UnityEngine
             playing = true;
         }
 
-        public void Stop()
-        {
-            playing = false;
-        }
     }
 }

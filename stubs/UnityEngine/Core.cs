@@ -21,16 +21,6 @@ namespace UnityEngine
             set { SetParent(value, true); }
         }
 
-        public int childCount
-        {
-            get { return children.Count; }
-        }
-
-        public Transform GetChild(int index)
-        {
-            return children[index];
-        }
-
         public Vector3 position
         {
             get { return parentTransform == null ? localPosition : parentTransform.position + localPosition; }
@@ -84,7 +74,6 @@ namespace UnityEngine
         public static float time { get; private set; }
         public static float unscaledTime { get; private set; }
         public static float deltaTime { get; private set; }
-        public static float unscaledDeltaTime { get; private set; }
         public static int frameCount { get; private set; }
 
         internal static void Advance(float seconds)
@@ -92,7 +81,6 @@ namespace UnityEngine
             time += seconds;
             unscaledTime += seconds;
             deltaTime = seconds;
-            unscaledDeltaTime = seconds;
             frameCount++;
         }
     }

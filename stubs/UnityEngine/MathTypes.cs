@@ -18,8 +18,6 @@ namespace UnityEngine
         public static float Pow(float f, float p) => (float)Math.Pow(f, p);
         public static float Sin(float f) => (float)Math.Sin(f);
         public static float Cos(float f) => (float)Math.Cos(f);
-        public static float Sqrt(float f) => (float)Math.Sqrt(f);
-        public static int RoundToInt(float f) => (int)Math.Round(f);
 
         public static float Clamp(float value, float min, float max) => value < min ? min : value > max ? max : value;
         public static int Clamp(int value, int min, int max) => value < min ? min : value > max ? max : value;
@@ -32,17 +30,8 @@ namespace UnityEngine
         /// <summary>From min up to, not including, max (min when they are equal).</summary>
         public static int Range(int min, int max) => max <= min ? min : Source.Next(min, max);
 
-        public static float Range(float min, float max) => min + (float)Source.NextDouble() * (max - min);
-
         /// <summary>0 to 1, both included.</summary>
         public static float value => (float)Source.NextDouble();
-
-        /// <summary>For tests and examples: a repeatable sequence.</summary>
-        public static void InitState(int seed)
-        {
-            typeof(Random).GetField(nameof(Source), System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)
-                .SetValue(null, new System.Random(seed));
-        }
     }
 
     public struct Vector2Int
@@ -60,8 +49,6 @@ namespace UnityEngine
     public struct Matrix4x4
     {
         public float m00, m01, m02, m03, m10, m11, m12, m13, m20, m21, m22, m23, m30, m31, m32, m33;
-
-        public static Matrix4x4 identity => new Matrix4x4 { m00 = 1f, m11 = 1f, m22 = 1f, m33 = 1f };
     }
 
     [AttributeUsage(AttributeTargets.Field)]

@@ -150,11 +150,6 @@ namespace UnityEngine
             return (T)AddComponentOfType(typeof(T));
         }
 
-        public Component AddComponent(Type type)
-        {
-            return AddComponentOfType(type);
-        }
-
         private Component AddComponentOfType(Type type)
         {
             if (typeof(Transform).IsAssignableFrom(type))
@@ -213,20 +208,6 @@ namespace UnityEngine
         public Component GetComponent(Type type)
         {
             return components.Find(type.IsInstanceOfType);
-        }
-
-        public T GetComponentInChildren<T>()
-        {
-            T own = GetComponent<T>();
-            if (own != null)
-                return own;
-            foreach (Transform child in transform.children)
-            {
-                T found = child.gameObject.GetComponentInChildren<T>();
-                if (found != null)
-                    return found;
-            }
-            return default(T);
         }
 
         public override string name
@@ -288,10 +269,6 @@ namespace UnityEngine
             return gameObject.GetComponent<T>();
         }
 
-        public T GetComponentInChildren<T>()
-        {
-            return gameObject.GetComponentInChildren<T>();
-        }
 
         internal override void DestroyNow()
         {
@@ -335,25 +312,6 @@ namespace UnityEngine
         public WaitForSeconds(float seconds)
         {
             this.seconds = seconds;
-        }
-    }
-
-    public abstract class CustomYieldInstruction : IEnumerator
-    {
-        public abstract bool keepWaiting { get; }
-
-        public object Current
-        {
-            get { return null; }
-        }
-
-        public bool MoveNext()
-        {
-            return keepWaiting;
-        }
-
-        public void Reset()
-        {
         }
     }
 
@@ -410,19 +368,6 @@ namespace UnityEngine
             return coroutine;
         }
 
-        public void StopCoroutine(Coroutine coroutine)
-        {
-            if (coroutine != null)
-            {
-                coroutine.finished = true;
-                StandIn.Coroutines.Remove(coroutine);
-            }
-        }
-
-        public void StopAllCoroutines()
-        {
-            StandIn.Coroutines.RemoveAll(c => c.owner == this);
-        }
     }
 
     /// <summary>

@@ -16,12 +16,6 @@ namespace DalraDor
             source.Play();
         }
 
-        public void Stop(int id)
-        {
-            if (sources.TryGetValue(id, out AudioSource source))
-                source.Stop();
-        }
-
         public bool IsPlay(int id)
         {
             return sources.TryGetValue(id, out AudioSource source) && source.isPlaying;

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Text;
 
 namespace DalraDor.File
 {
@@ -19,10 +18,7 @@ namespace DalraDor.File
         /// <summary>The file's UTF-8 text, or null when it is missing.</summary>
         public string ReadFile(string name)
         {
-            using (File file = PackageManager.Instance.SearchFile(folder + "/" + name, true))
-            {
-                return file != null ? Encoding.UTF8.GetString(file.ReadBytes()).TrimStart('\uFEFF') : null;
-            }
+            return FileManager.Instance.ReadString(folder, name);
         }
 
         /// <summary>The names of the folder's files across the packages, each once.</summary>
