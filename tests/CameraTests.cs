@@ -64,6 +64,11 @@ public class CameraTests
         RenderTexture texture = Find("movie 2").targetTexture;
         Assert.Equal((1920, 1080), (texture.width, texture.height));
         Assert.Equal(2, Resources.FindObjectsOfTypeAll<Camera>().Length);
+
+        cameras.CommandRemoveAll();
+        StandIn.RunFrame();
+        Assert.Empty(Resources.FindObjectsOfTypeAll<Camera>());
+        Assert.True(texture == null);
     }
 
     [Fact]

@@ -29,6 +29,12 @@ public class SubtitlePatchTests
         public bool isPlay;
     }
 
+    private sealed class TwoClockPlane
+    {
+        public double GetCurrentTime() => 0.0;
+        public double GetCurrentTime(int unit) => 0.0;
+    }
+
     private static void WriteScript(string name)
     {
         TestHost.NewDataFolder("Subtitles/" + name + ".ass", Script);
@@ -88,11 +94,16 @@ public class SubtitlePatchTests
     }
 
     [Fact]
-    public void NoScriptForTheMovieLeavesNoOverlay()
+    public void NoScriptForTheMovieOrAFailedAttachLeavesNoOverlay()
     {
         WriteScript("other");
         RuntimePatch.AttachMovieSubtitle(new ClockPlane(), "movie/missing.mp4", 0);
         Assert.Null(Overlay("missing"));
+
+        // The plane's clock can't be told apart: the attach fails after its overlay was made.
+        RuntimePatch.AttachMovieSubtitle(new TwoClockPlane(), "movie/other.mp4", 0);
+        StandIn.RunFrame();
+        Assert.Null(Overlay("other"));
     }
 
     [Fact]

@@ -56,9 +56,10 @@ namespace AssSubtitleRuntimePatch
                 fontPath = string.Empty;
             }
 
+            GameObject overlayObject = null;
             try
             {
-                GameObject overlayObject = new GameObject("ASS Subtitle Overlay : " + normalizedName);
+                overlayObject = new GameObject("ASS Subtitle Overlay : " + normalizedName);
                 // The overlay must survive scene loads. It is removed only through
                 // DetachMovieSubtitle or by destroying it directly.
                 UnityEngine.Object.DontDestroyOnLoad(overlayObject);
@@ -107,6 +108,7 @@ namespace AssSubtitleRuntimePatch
 
                 ActiveDrivers[videoPlane] = driver;
                 Debug.Log("[AssSubtitleRuntimePatch] Attached subtitle: " + subtitle.Source);
+                return;
             }
             catch (DllNotFoundException ex)
             {
@@ -123,6 +125,12 @@ namespace AssSubtitleRuntimePatch
             catch (Exception ex)
             {
                 Debug.LogWarning("[AssSubtitleRuntimePatch] Attach failed: " + ex);
+            }
+
+            // A failed attach discards its overlay too: it is never registered.
+            if (overlayObject != null)
+            {
+                UnityEngine.Object.Destroy(overlayObject);
             }
         }
 

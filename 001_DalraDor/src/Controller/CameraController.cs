@@ -107,6 +107,11 @@ namespace DalraDor.Controller
 
 		public void CommandRemoveAll()
 		{
+			foreach (var camera in cameraManager.Values)
+			{
+				cameraManager.Remove(camera);
+				camera.Dispose();
+			}
 		}
 
 		public void CommandRemove( string key )
