@@ -155,6 +155,15 @@ public class EffectTests
         StandIn.RunFrames(3);
         emote.StopLip(0);
         Assert.All(Track("face_lip", 10), v => Assert.Equal(0f, v));
+
+        // A later source, or none, leaves nothing of the PLV data.
+        emote.SetAnmTable(0, Lpb((0, 1), (200, 1)), null, null, null);
+        emote.PlayLip(0);
+        Assert.All(Track("face_lip", 20).Skip(1), v => Assert.Equal(5f, v));
+        emote.SetAnmTable(0, null, null, plv, null);
+        emote.SetAnmTable(0, null, null, null, null);
+        emote.PlayLip(0);
+        Assert.All(Track("face_lip", 20), v => Assert.Equal(5f, v));
     }
 
     [Fact]
@@ -255,6 +264,17 @@ public class EffectTests
 
         emote.StopSpline(0);
         Assert.All(Track("hair_x", 5), v => Assert.Equal(0f, v));
+
+        // A looping curve repeats 0 -> 1.5 -> 0 (times hair_x's scale of 2) every 16 frames, in
+        // the shipped data and as read from text.
+        emote.PlaySpline(0, "bob");
+        List<float> bob = Track("hair_x", 48);
+        Assert.Equal(new[] { 0f, 3f, 0f, 3f, 0f, 3f }, new[] { 0, 8, 16, 24, 32, 40 }.Select(i => bob[i]));
+        Assert.Equal(bob.Skip(16).Take(16), bob.Skip(32));
+        InerSpline text = new InerSpline();
+        text.ReadInfo("hina.spl");
+        Assert.True(text.GetPos("bob", 1, out _, 40f, out float top));
+        Assert.Equal(1.5f, top);
     }
 
     [Fact]

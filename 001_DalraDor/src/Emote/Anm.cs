@@ -915,6 +915,12 @@ namespace DalraDor.Emote
 
         public bool SetPlv(byte[] buff)
         {
+            if (buff == null)
+            {
+                lpMotLipPlv = null;
+                return false;
+            }
+
             if (lpMotLipPlv == null)
             {
                 lpMotLipPlv = new MotLipPlv();

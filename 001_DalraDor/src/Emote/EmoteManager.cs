@@ -767,9 +767,10 @@ namespace DalraDor.Emote
                 Character chara = cs.GetCharacter(0);
                 if (chara != null)
                 {
-                    // Both lip sources are cleared first, so a call where every argument is null
+                    // Every lip source is cleared first, so a call where every argument is null
                     // leaves no lip data at all.
                     chara.SetLPB(null, null);
+                    chara.SetPLV(null);
                     chara.SetCSV(null);
                     // Only one source is used, in this order: LPB/DBT first, then PLV, then CSV.
                     // Sources later in the order are ignored when an earlier one is given.

@@ -140,13 +140,14 @@ namespace DalraDor.Emote
                                 splineInfo.sp.Add(sPoint);
                             }
                             // For a looping curve the points are copied once more, shifted by the
-                            // last x. With x 0,10,20, the appended points are 20,30,40, so GetPos
+                            // last x. With x 0,10,20, the appended points are 30,40: the copy of a
+                            // first point at 0 would fall on the seam (20) and is left out, so GetPos
                             // can wrap inside one full period without a seam.
                             if (flag)
                             {
                                 int count = splineInfo.sp.Count;
                                 num = splineInfo.sp[count - 1].x;
-                                for (int l = 0; l < count; l++)
+                                for (int l = splineInfo.sp[0].x == 0f ? 1 : 0; l < count; l++)
                                 {
                                     SPoint sPoint2 = new SPoint();
                                     float num2 = (sPoint2.x = splineInfo.sp[l].x + num);
