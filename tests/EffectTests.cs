@@ -281,15 +281,18 @@ public class EffectTests
     public void LinkedBankCopiesTheSourceWhileLinkPlays()
     {
         EmotePlayer second = Load(1);
+        // Its own expression has settled, and it does not blink, before the link.
+        emote.EnableBlink(1, false);
+        StandIn.RunFrames(12);
         emote.LinkAnimation(0, 1);
         emote.PlayLinkAnimation(1, true);
         emote.SetFile(0, "sample,01,2,2,2:0");
-        StandIn.RunFrames(2);
+        StandIn.RunFrames(12);
         Assert.Equal(10f, second.GetVariable("face_eye"));
 
         emote.PlayLinkAnimation(1, false);
         emote.SetFile(0, "sample,01,3,1,1:0");
-        StandIn.RunFrames(2);
+        StandIn.RunFrames(12);
         Assert.Equal(20f, player.GetVariable("face_eye"));
         Assert.Equal(10f, second.GetVariable("face_eye"));
     }

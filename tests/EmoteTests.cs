@@ -112,12 +112,38 @@ public class EmoteTests
     public void NewDifsChangeTheExpressionAndEffectsCanBeForcedOrSkipped()
     {
         EmotePlayer player = Load(0);
+        (float, float, float) Face() => (player.GetVariable("face_eye"), player.GetVariable("face_mouth"), player.GetVariable("face_brow"));
+        // The mouth moves along its chain (linear 10), the eye along its row 1 -> 3 (linear 20 through 2).
+        emote.SetFile(0, "sample,01,3,2:0");
+        StandIn.RunFrames(5);
+        Assert.Equal((5f, 10f, 0f), Face());
+        StandIn.RunFrames(15);
+        Assert.Equal((20f, 20f, 0f), Face());
+
+        // Pouting shifts the brow by 5 on top of its pattern, until another mouth drops the shift.
+        emote.SetFile(0, "sample,01,3,3,2:0");
+        StandIn.RunFrames(10);
+        Assert.Equal((20f, 10f, 35f), Face());
+        emote.SetFile(0, "sample,01,3,2,2:0");
+        StandIn.RunFrames(10);
+        Assert.Equal(30f, player.GetVariable("face_brow"));
+
+        emote.EnableEff(0, false);
+        emote.SetFile(0, "sample,01,1,1,1:0");
+        StandIn.RunFrame();
+        Assert.Equal((0f, 0f, 0f), Face());
+        emote.EnableEff(0, true);
+
         emote.SetFile(0, "sample,01,3,2:0");
         StandIn.RunFrame();
-        Assert.Equal((20f, 20f, 0f), (player.GetVariable("face_eye"), player.GetVariable("face_mouth"), player.GetVariable("face_brow")));
+        emote.SkipEff(0);
+        StandIn.RunFrame();
+        Assert.Equal((20f, 20f, 0f), Face());
 
+        emote.SetFile(0, "sample,01,1,1:0");
         emote.ForceFade(0, 10);
         StandIn.RunFrame();
+        Assert.Equal((0f, 0f, 0f), Face());
         Assert.True(emote.IsEff(0));
         emote.SkipEff(0);
         StandIn.RunFrame();
@@ -136,6 +162,12 @@ public class EmoteTests
         StandIn.RunFrames(20);
         Assert.Equal(40f, player.GetVariable("body_arm"));
 
+        // The row 1 -> 3 (linear 40) of the body's chain block, kept in ViewInfo.dat.
+        emote.SetBody(0, "1", false);
+        emote.SetBody(0, "3", true);
+        StandIn.RunFrames(10);
+        Assert.Equal(5f, player.GetVariable("body_arm"));
+
         emote.EnableEff(0, false);
         emote.SetBody(0, "1", true);
         StandIn.RunFrame();
@@ -151,16 +183,17 @@ public class EmoteTests
 
         emote.SetPrmScaleAll(0, 0.5f);
         emote.SetFile(0, "sample,01,2,2,2:0");
-        StandIn.RunFrame();
+        StandIn.RunFrames(12);
         Assert.Equal(5f, player.GetVariable("face_eye"));
         emote.SetPrmScale(0, "face_mouth", 2f);
         emote.SetFile(0, "sample,01,2,2,1:0");
         StandIn.RunFrame();
         Assert.Equal(40f, player.GetVariable("face_mouth"));
         emote.ResetPrmScaleAll(0);
+        // At twice the speed the eye's 12 frames (2 -> 3) take 6.
         emote.SetFrameSpeedAll(0, 2f);
         emote.SetFile(0, "sample,01,3,1,2:0");
-        StandIn.RunFrame();
+        StandIn.RunFrames(6);
         Assert.Equal(20f, player.GetVariable("face_eye"));
     }
 
@@ -168,6 +201,7 @@ public class EmoteTests
     public void GetCurrentVariablesReadsThePlayerBack()
     {
         Load(0, "sample,01,2,2,2:0");
+        StandIn.RunFrames(12);
         Dictionary<string, float> values = emote.GetCurrentVariables(0);
         Assert.Equal(10f, values["face_eye"]);
         Assert.Equal(30f, values["face_brow"]);

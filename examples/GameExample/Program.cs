@@ -33,7 +33,9 @@ internal static class Program
         Print(emote, "sepia");
 
         emote.SetFile(0, "sample,01,2,2,2:0");
-        Frames(1);
+        Frames(6);
+        Print(emote, "changing the expression, 6 frames in");
+        Frames(6);
         Print(emote, "new expression");
 
         emote.SetBody(0, "2", true);
@@ -47,9 +49,11 @@ internal static class Program
         Print(emote, "motion wave");
 
         // Effects: blink is on by default; a one-second voice with lip data, a waiting motion,
-        // and a move that swings the hair's inertia.
+        // and a move that swings the hair's inertia. The expression goes back at once (its move
+        // is skipped).
         emote.SetColorMode(0, EmoteManager.COLORMODE.COLOR_NORM);
         emote.SetFile(0, "sample,01,1,1,1:0");
+        emote.SkipEff(0);
         emote.AttachSoundID(0, 1);
         AudioManager.Instance.Play(1, AudioClip.Create("voice", 44100, 1, 44100, false));
         emote.SetAnmTable(0, null, null, null, string.Join("\n", Enumerable.Range(0, 60).Select(i => "0,0,0," + (i % 12 < 6 ? "0.9" : "0.2"))));

@@ -803,10 +803,11 @@ public Character(int deffade, InerSpline spline, int w, int h)
 
 		UpdateEmote();
 		// The link is switched off for this one decode so the character's own new values are
-		// computed even while it mirrors another character. The flag is then put back.
+		// computed even while it mirrors another character. The flag is then put back. The decode
+		// does not force the end, so the changes move along their chains.
 		bool swap = playLinkCharatcter;
 		playLinkCharatcter = false;
-		UpdateVars();
+		UpdateVars(lastDrawFrame, lastLipFrame, false);
 		playLinkCharatcter = swap;
 		bForceUpdate = true;
 		bReset = false;

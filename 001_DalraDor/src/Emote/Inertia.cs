@@ -1238,11 +1238,11 @@ namespace DalraDor.Emote
 			
 			bool bRet = false;
 			foreach ( KeyValuePair<string , float> key in VarMap ) {
-				float now = lpVariable.GetVariable( key.Key );
+				float now = lpVariable.GetVariableNR( key.Key );
 				float def = 0;
 				if (!DefMap.ContainsKey( key.Key )) {   // 無い
-					// Without a default, the live value is used as the base, so the offset is
-					// added on top of it. With a default, the base is 0 and the stored value is
+					// Without a default, the live value on the player (with its pattern shift) is
+					// used as the base, so the offset is added on top of it. With a default, the base is 0 and the stored value is
 					// written as is.
 					def = now;
 				}

@@ -247,7 +247,7 @@ namespace DalraDor.Emote
         public void ReferencePatternTable()
         {
             // Every stored index must be in range for its table, or the list indexer throws. Body
-            // places only carry a pattern index, matching MakePatternTable.
+            // places are restored as face places are, matching MakePatternTable.
             foreach (var profile in ProfileMap)
             {
                 foreach (Profile.CharaTable chara in profile.Value.charaTable)
@@ -271,6 +271,9 @@ namespace DalraDor.Emote
                             {
                                 DifInfo.DifPlace body = place.Value;
                                 body.pattern = patternTable.table[body.patternidx].pattern;
+                                body.chain.ChainArr = chainTable.tblChainList[body.chain.ChainArrIndex].ChainArr;
+                                body.chain.Fade = chainTable.tblFadeList[body.chain.FadeIndex].Fade;
+                                body.chain.Fix = chainTable.tblFixList[body.chain.FixIndex].Fix;
                             }
                         }
                     }
@@ -418,6 +421,9 @@ namespace DalraDor.Emote
                         foreach (var place in motion.bodyinfo.difPlace)
                         {
                             place.Value.patternidx = patternTable.Add(place.Value.pattern);
+                            place.Value.chain.ChainArrIndex = chainTable.AddChain(place.Value.chain.ChainArr);
+                            place.Value.chain.FadeIndex = chainTable.AddFade(place.Value.chain.Fade);
+                            place.Value.chain.FixIndex = chainTable.AddFix(place.Value.chain.Fix);
                         }
                     }
                 }

@@ -779,10 +779,11 @@ namespace DalraDor.Emote
 					if (varInfo.ps.Count > 0 && this.PrmList.ContainsKey(keyValuePair.Key))
 					{
 						Variable.Prm prm = this.PrmList[keyValuePair.Key];
-						// A running transition absorbs the pending shift into its last point, and
-						// mark stops a second shift entry from being added below.
+						// A running transition absorbs the pending shift into its last point and its
+						// final value, and mark stops a second shift entry from being added below.
 						prm.pos = varInfo.p[varInfo.p.Count - 1];
 						varInfo.ps[varInfo.ps.Count - 1] = (varInfo.p[varInfo.p.Count - 1] + prm.shift) * varInfo.prmscale;
+						varInfo.fin = varInfo.p[varInfo.p.Count - 1] + prm.shift;
 						prm.mark = true;
 					}
 				}
