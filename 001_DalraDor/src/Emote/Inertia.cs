@@ -1242,8 +1242,8 @@ namespace DalraDor.Emote
 				float def = 0;
 				if (!DefMap.ContainsKey( key.Key )) {   // 無い
 					// Without a default, the live value on the player (with its pattern shift) is
-					// used as the base, so the offset is added on top of it. With a default, the base is 0 and the stored value is
-					// written as is.
+					// used as the base, so the offset is added on top of it. With a default, the
+					// base is 0 and the stored value is written as is.
 					def = now;
 				}
 				

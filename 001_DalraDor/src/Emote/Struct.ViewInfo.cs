@@ -246,8 +246,8 @@ namespace DalraDor.Emote
         // 保存されたインデックスからパターン・チェイン情報を復元
         public void ReferencePatternTable()
         {
-            // Every stored index must be in range for its table, or the list indexer throws. Body
-            // places are restored as face places are, matching MakePatternTable.
+            // Every stored index must be in range for its table, or the list indexer throws. Face
+            // and body places are restored alike, matching MakePatternTable.
             foreach (var profile in ProfileMap)
             {
                 foreach (Profile.CharaTable chara in profile.Value.charaTable)
@@ -258,27 +258,27 @@ namespace DalraDor.Emote
                         {
                             foreach (var place in motion.difinfo.difPlace)
                             {
-                                DifInfo.DifPlace dif = place.Value;
-                                dif.pattern = patternTable.table[dif.patternidx].pattern;
-                                dif.chain.ChainArr = chainTable.tblChainList[dif.chain.ChainArrIndex].ChainArr;
-                                dif.chain.Fade = chainTable.tblFadeList[dif.chain.FadeIndex].Fade;
-                                dif.chain.Fix = chainTable.tblFixList[dif.chain.FixIndex].Fix;
+                                ReferencePlace(place.Value);
                             }
                         }
                         if (motion.bodyinfo != null && motion.bodyinfo.difPlace != null)
                         {
                             foreach (var place in motion.bodyinfo.difPlace)
                             {
-                                DifInfo.DifPlace body = place.Value;
-                                body.pattern = patternTable.table[body.patternidx].pattern;
-                                body.chain.ChainArr = chainTable.tblChainList[body.chain.ChainArrIndex].ChainArr;
-                                body.chain.Fade = chainTable.tblFadeList[body.chain.FadeIndex].Fade;
-                                body.chain.Fix = chainTable.tblFixList[body.chain.FixIndex].Fix;
+                                ReferencePlace(place.Value);
                             }
                         }
                     }
                 }
             }
+        }
+
+        private void ReferencePlace(DifInfo.DifPlace dif)
+        {
+            dif.pattern = patternTable.table[dif.patternidx].pattern;
+            dif.chain.ChainArr = chainTable.tblChainList[dif.chain.ChainArrIndex].ChainArr;
+            dif.chain.Fade = chainTable.tblFadeList[dif.chain.FadeIndex].Fade;
+            dif.chain.Fix = chainTable.tblFixList[dif.chain.FixIndex].Fix;
         }
 
         // 保存されたインデックスからイナーシャ情報を復元
@@ -412,22 +412,23 @@ namespace DalraDor.Emote
                     {
                         foreach (var place in motion.difinfo.difPlace)
                         {
-                            DifInfo.DifPlace dif = place.Value;
-                            dif.patternidx = patternTable.Add(dif.pattern);
-                            dif.chain.ChainArrIndex = chainTable.AddChain(dif.chain.ChainArr);
-                            dif.chain.FadeIndex = chainTable.AddFade(dif.chain.Fade);
-                            dif.chain.FixIndex = chainTable.AddFix(dif.chain.Fix);
+                            AddPlace(place.Value);
                         }
                         foreach (var place in motion.bodyinfo.difPlace)
                         {
-                            place.Value.patternidx = patternTable.Add(place.Value.pattern);
-                            place.Value.chain.ChainArrIndex = chainTable.AddChain(place.Value.chain.ChainArr);
-                            place.Value.chain.FadeIndex = chainTable.AddFade(place.Value.chain.Fade);
-                            place.Value.chain.FixIndex = chainTable.AddFix(place.Value.chain.Fix);
+                            AddPlace(place.Value);
                         }
                     }
                 }
             }
+        }
+
+        private void AddPlace(DifInfo.DifPlace dif)
+        {
+            dif.patternidx = patternTable.Add(dif.pattern);
+            dif.chain.ChainArrIndex = chainTable.AddChain(dif.chain.ChainArr);
+            dif.chain.FadeIndex = chainTable.AddFade(dif.chain.Fade);
+            dif.chain.FixIndex = chainTable.AddFix(dif.chain.Fix);
         }
 
         private void MakeInerTable()

@@ -783,7 +783,7 @@ namespace DalraDor.Emote
 						// final value, and mark stops a second shift entry from being added below.
 						prm.pos = varInfo.p[varInfo.p.Count - 1];
 						varInfo.ps[varInfo.ps.Count - 1] = (varInfo.p[varInfo.p.Count - 1] + prm.shift) * varInfo.prmscale;
-						varInfo.fin = varInfo.p[varInfo.p.Count - 1] + prm.shift;
+						varInfo.fin = prm.pos + prm.shift;
 						prm.mark = true;
 					}
 				}
