@@ -249,6 +249,38 @@ public class EmoteTests
     }
 
     [Fact]
+    public void MotionsCharactersAndFadesFollowWhatChanged()
+    {
+        MotionView view = new MotionView("m2view.cnf", true, true);
+        view.MakeBank(0, 0);
+        Assert.True(view.Set(0, 0, Face1, true));
+        Character ch = view.GetCharacter(0, 0);
+        EmotePlayer player = ch.playerObject.GetComponent<EmotePlayer>();
+        // A dif timeline plays by its own name.
+        Assert.True(view.Set(0, 0, "sample,01,1,1,1:1", true));
+        ch.PlayDifMotion("nod", true);
+        Assert.True(player.IsTimelinePlaying("nod"));
+        ch.GetFile(out List<string> files);
+        ch.GetMotionName(out string mot);
+        Assert.Equal("wave", mot);
+
+        // Only another file, character or motion, or a fading chain, asks for a fade.
+        List<string> dif = new List<string> { "1", "1", "1" };
+        Assert.False(ch.CheckFade(files[0], "hina", "wave", dif));
+        Assert.False(ch.CheckFade(files[0], "hina", "wave", new List<string> { "2", "1", "1" }));
+        Assert.True(ch.CheckFade("emote/other.psz", "hina", "wave", dif));
+        Assert.False(ch.CheckFade("", "", "", dif));
+
+        // Another character on the same files reloads the model.
+        EmoteAsset before = player.asset;
+        ch.SetCharacter("kana", false);
+        Assert.NotSame(before, player.asset);
+        ch.GetCharacter(out string name);
+        ch.GetFile(out files);
+        Assert.Equal(("kana", 1), (name, files.Count));
+    }
+
+    [Fact]
     public void DivNameSplitsProfileCharaDifsAndMotion()
     {
         MotionView view = new MotionView("m2view.cnf", true, true);

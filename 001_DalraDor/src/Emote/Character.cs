@@ -263,12 +263,12 @@ public Character(int deffade, InerSpline spline, int w, int h)
 
 		v = "";
 		if( sBaseName.Count>0 ) { v = sBaseName[0]; }
-		if( v.ToLower()==file.ToLower() && sBaseName.Count!=0 && file[0]!='\0' )
+		if( v.ToLower()!=file.ToLower() && sBaseName.Count!=0 && file.Length!=0 )
 		{
 			return true;
 		}
-		if( (sCharaName!=ch) && sBaseName.Count!=0 && ch[0]!='\0' ) { return true; }
-		if( (sMotName!=mot) && sBaseName.Count!=0 && mot[0]!='\0' ) { return true; }
+		if( (sCharaName!=ch) && sBaseName.Count!=0 && ch.Length!=0 ) { return true; }
+		if( (sMotName!=mot) && sBaseName.Count!=0 && mot.Length!=0 ) { return true; }
 		// An empty request is treated as the default dif set, so it is compared against the
 		// current one.
 		if( dif.Count==0 ) { lpDifInfo.GetDefaultDif(dif); }
@@ -378,14 +378,14 @@ public Character(int deffade, InerSpline spline, int w, int h)
 		{
 			// A fade is only requested while something is visible. With colorAlpha 0 there is
 			// nothing to fade from.
-			if( sBaseName.Count!=0 && ch[0]!='\0' && bEnableEff && colorAlpha!=0 )
+			if( sBaseName.Count!=0 && ch.Length!=0 && bEnableEff && colorAlpha!=0 )
 			{
 				bFadeFlag = true;
 			}
 			sCharaName = ch;
 			if( !bStop )
 			{
-				List<string> bef = sBaseName;
+				List<string> bef = new List<string>(sBaseName);
 				string ch2 = sCharaName;
 				sBaseName.Clear();
 				SetFile(bef);
@@ -455,8 +455,8 @@ public Character(int deffade, InerSpline spline, int w, int h)
 		return true;
 	}
 	/// <summary>
-	/// Starts or stops a secondary timeline. The playing check is made on the requested name, while
-	/// the timeline calls use the current motion name.
+	/// Starts or stops a secondary timeline by the requested name. Starting one stops the one that
+	/// was started before it.
 	/// </summary>
 	public bool PlayDifMotion(string mot, bool play)
 	{
@@ -467,16 +467,16 @@ public Character(int deffade, InerSpline spline, int w, int h)
 
 		if( !play && play_ok )
 		{
-			lpPlayer.StopTimeline(sMotName);
+			lpPlayer.StopTimeline(mot);
 		}
 		else if (play && !play_ok)
 		{
-			if (string.IsNullOrEmpty(sMotName))
+			if (!string.IsNullOrEmpty(sMotDifName))
             {
-				lpPlayer.StopTimeline(sMotName);
+				lpPlayer.StopTimeline(sMotDifName);
 			}
 			sMotDifName = mot;
-			lpPlayer.PlayTimeline(sMotName, 2);
+			lpPlayer.PlayTimeline(mot, 2);
 			bForceUpdate = true;
 		}
 		return true;
@@ -498,9 +498,9 @@ public Character(int deffade, InerSpline spline, int w, int h)
 			sInterruptMotion = motname;
 		}
 	}
-	public void GetFile(List<string> name) { name=sBaseName; }
-	public void GetCharacter(string ch) { ch=sCharaName; }
-	public void GetMotionName(string mot) { mot=sMotName; }
+	public void GetFile(out List<string> name) { name=sBaseName; }
+	public void GetCharacter(out string ch) { ch=sCharaName; }
+	public void GetMotionName(out string mot) { mot=sMotName; }
 
 	/// <summary>
 	/// Returns every expression and body channel to its default. Variables are registered again
