@@ -73,6 +73,11 @@ public class ViewConfigTests
         Assert.True(et.IsBlockEnd(2));
         Assert.True(et.IsBlockEnd(100));
         Assert.True(et.SearchTag("defval", 0) > 6);
+
+        // An included file's own includes are expanded once.
+        TestHost.NewDataFolder("Packages/p/M2CONFIG/outer.txt", "#outer\n#include\ninner.txt\n", "Packages/p/M2CONFIG/inner.txt", "#inner\n");
+        et.LoadFromMemory("#include\nouter.txt\n");
+        Assert.Equal((5, -1), (et.SearchTag("inner", 0), et.SearchTag("inner", 1)));
     }
 
     [Fact]

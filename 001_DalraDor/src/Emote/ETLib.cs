@@ -309,8 +309,11 @@ namespace DalraDor.Emote
         {
             int tag_no = 0;
             int work_no = 0;
+            // Included text is appended after this end. Its own include tags were expanded when it
+            // was loaded, so only the tags before the end are followed.
+            int end = editText.GetLineCnt();
 
-            while ((tag_no = SearchTag2("include", tag_no)) != -1)
+            while ((tag_no = SearchTag2("include", tag_no)) != -1 && tag_no < end)
             {
                 // Searching continues past the current tag, so the same include is not processed
                 // again.
