@@ -207,6 +207,17 @@ public class EffectTests
         Assert.Equal(5f, sway.Max(), 2);
         Assert.Equal(-3f, sway.Min(), 2);
 
+        // A tag given while a blend runs blends on from the value shown, whether it drives the
+        // variable or drops it.
+        foreach (string tag in new[] { "sway", "still" })
+        {
+            emote.WaitingMotion(0, "sway");
+            StandIn.RunFrames(20);
+            float shown = player.GetVariable("body_sway");
+            emote.WaitingMotion(0, tag);
+            Assert.Equal(shown, Track("body_sway", 1)[0], 2);
+        }
+
         emote.WaitingMotion(0, "");
         Assert.All(Track("body_sway", 10), v => Assert.Equal(0f, v));
     }

@@ -171,7 +171,7 @@ namespace DalraDor.Emote {
                     } else {
                         BLENDINFO o = BlendInfo[key];
                         o.before.info = i.info;
-                        o.before.pos = i.pos;
+                        o.before.pos = o.after.pos;
                         o.before.tag = i.tag;
                         o.before.var = i.var;
                         o.before.base_frame = i.base_frame;
@@ -206,7 +206,7 @@ namespace DalraDor.Emote {
                     } else {
                         BLENDINFO o = BlendInfo[key];
                         o.before.info = i.info;
-                        o.before.pos = i.pos;
+                        o.before.pos = o.after.pos;
                         o.before.tag = i.tag;
                         o.before.var = i.var;
                         o.before.base_frame = i.base_frame;
@@ -443,10 +443,11 @@ namespace DalraDor.Emote {
             bool forcefade = false;
             if (lpDraw == null) {
                 // The drawing helper is created lazily, only once the first bank has a character,
-                // and takes the stored clear colour at that moment.
+                // and takes the stored stencil depth and clear colour at that moment.
                 if (Bank.Count > 0 && Bank[0].ch != null) {
                     lpDraw = new Draw(lpMotView, dwWidth, dwHeight);
                     if (lpDraw != null) {
+                        lpDraw.SetStencil(lpDepth);
                         lpDraw.SetClearColor(dwClearColor);
                     } else {
                         return ret;
