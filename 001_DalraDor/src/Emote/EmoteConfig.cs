@@ -71,11 +71,11 @@ namespace DalraDor.Emote
             this.bInterleaving = false;
             ResetChSetting(this.Default);
             this.bInterleaving = false;
-            foreach (string key in InertiaLevel.Keys)
+            foreach (string key in new List<string>(InertiaLevel.Keys))
             {
                 InertiaLevel[key] = 100;
             }
-            foreach (string key in InertiaEnable.Keys)
+            foreach (string key in new List<string>(InertiaEnable.Keys))
             {
                 InertiaEnable[key] = true;
             }
@@ -396,11 +396,11 @@ namespace DalraDor.Emote
                 this.ResetChSetting(this.chSetting[key]);
             }
             this.bInterleaving = false;
-            foreach (string key in InertiaLevel.Keys)
+            foreach (string key in new List<string>(InertiaLevel.Keys))
             {
                 InertiaLevel[key] = 100;
             }
-            foreach (string key in InertiaEnable.Keys)
+            foreach (string key in new List<string>(InertiaEnable.Keys))
             {
                 InertiaEnable[key] = true;
             }
