@@ -286,6 +286,7 @@ public class EffectTests
         text.ReadInfo("hina.spl");
         Assert.True(text.GetPos("bob", 1, out _, 40f, out float top));
         Assert.Equal(1.5f, top);
+        Assert.False(text.GetPos("bob", 0, out _, 40f, out _));
     }
 
     [Fact]

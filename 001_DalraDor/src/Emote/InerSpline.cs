@@ -85,8 +85,9 @@ namespace DalraDor.Emote
             {
                 if (eTLib.IsTag(i))
                 {
-                    // The loop flag applies only to the rows under the tag that set it.
+                    // The loop flag and the rows' curves apply only to the tag that set them.
                     flag = false;
+                    dictionary = null;
                     SplineData splineData = new SplineData();
                     eTLib.GetNodeArray(i, out string[] node);
                     if (node.Length >= 1)
@@ -204,7 +205,7 @@ namespace DalraDor.Emote
                 keyValuePair = item;
                 num = num + 1;
             }
-            if (num != no)
+            if (num != no || num == 0)
             {
                 return false;
             }
