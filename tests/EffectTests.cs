@@ -124,7 +124,11 @@ public class EffectTests
         Assert.Equal(0f, lip.Last());
 
         string csv = string.Join("\n", Enumerable.Range(0, 30).Select(i => "0,0,0," + (i % 10 < 5 ? "0.8" : "0.4")));
+        // Read the same under a locale with a decimal comma.
+        System.Globalization.CultureInfo culture = System.Globalization.CultureInfo.CurrentCulture;
+        System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
         emote.SetAnmTable(0, null, null, null, csv);
+        System.Globalization.CultureInfo.CurrentCulture = culture;
         emote.PlayLip(0);
         PlayVoice(0.5f);
         lip = Track("face_lip", 45);

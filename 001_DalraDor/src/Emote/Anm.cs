@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using System;
 using System.IO;
+using System.Globalization;
 
 namespace DalraDor.Emote
 {
@@ -1227,8 +1228,9 @@ namespace DalraDor.Emote
                     var ch = line.Split(',');
                     if (ch.Length >= 4)
                     {
-                        // float.Parse uses the current culture and throws on a malformed field.
-                        arr.Add(float.Parse(ch[3]));
+                        // The level is read with a dot as its decimal point under any culture;
+                        // a malformed field throws.
+                        arr.Add(float.Parse(ch[3], CultureInfo.InvariantCulture));
                     }
                 }
             }

@@ -1,4 +1,5 @@
 using ProtoBuf;
+using System.Globalization;
 
 namespace DalraDor.Emote
 {
@@ -30,7 +31,7 @@ namespace DalraDor.Emote
 			if (arr.Length >= 2)
 			{
 				var = arr[0];
-				p = float.Parse(arr[1]);
+				p = float.Parse(arr[1], CultureInfo.InvariantCulture);
 				isSet = true;
                 // Reset before the optional tokens so a reused instance does not keep an old
                 // interpolation or frame from an earlier row.

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 using System.Diagnostics;
+using System.Globalization;
 using ProtoBuf;
 
 namespace DalraDor.Emote
@@ -641,8 +642,8 @@ namespace DalraDor.Emote
 				et.GetNodeArray(it, out strs);
 				if(strs.Length >= 2)
 				{
-					fScaleX = float.Parse(strs[0]);
-					fScaleY = float.Parse(strs[1]);
+					fScaleX = float.Parse(strs[0], CultureInfo.InvariantCulture);
+					fScaleY = float.Parse(strs[1], CultureInfo.InvariantCulture);
 				}
 				count++;
 			}
@@ -666,7 +667,7 @@ namespace DalraDor.Emote
 						// A name alone marks a posture variable with no default, given value 0 and
 						// nodef set.
 						if(strs.Length >= 2){
-							val.v = float.Parse(strs[1]);
+							val.v = float.Parse(strs[1], CultureInfo.InvariantCulture);
 							val.nodef = false;
 						}
 						else{
@@ -876,7 +877,7 @@ namespace DalraDor.Emote
 					// Every value after the first field is a delay, and each is added as its own
 					// entry for that pattern.
 					for(int i=1; i<strs.Length; i++) {
-						float delay = float.Parse(strs[i]);
+						float delay = float.Parse(strs[i], CultureInfo.InvariantCulture);
 						Same.ApendSamePattern(strs[0], delay);
 					}
 					it++;
@@ -902,8 +903,8 @@ namespace DalraDor.Emote
 					// skipped.
 					if (strs.Length >= 3)
 					{
-						float delay = float.Parse(strs[1]);
-						float coeff = float.Parse(strs[2]);
+						float delay = float.Parse(strs[1], CultureInfo.InvariantCulture);
+						float coeff = float.Parse(strs[2], CultureInfo.InvariantCulture);
 						Start.ApendStartPattern(strs[0], delay, coeff);
 					}
 				}
@@ -985,8 +986,8 @@ namespace DalraDor.Emote
 						}
 						blink = new Blink();
 						blink.dif = strs[1];
-						blink.start = float.Parse(strs[2]);
-						blink.end = float.Parse(strs[3]);
+						blink.start = float.Parse(strs[2], CultureInfo.InvariantCulture);
+						blink.end = float.Parse(strs[3], CultureInfo.InvariantCulture);
 						blink.speed = int.Parse(strs[4]);
 						blink.min = int.Parse(strs[5]);
 						blink.max = int.Parse(strs[6]);
@@ -1076,7 +1077,7 @@ namespace DalraDor.Emote
 								continue;
 							}
 							// A row reads col, dif, pattern index, frames, check (nonzero: may end there).
-							table[i].flow.Add(new LipFlow { pattern = int.Parse(strs[2]), frame = float.Parse(strs[3]), check = int.Parse(strs[4]) != 0 });
+							table[i].flow.Add(new LipFlow { pattern = int.Parse(strs[2]), frame = float.Parse(strs[3], CultureInfo.InvariantCulture), check = int.Parse(strs[4]) != 0 });
 						}
 					}
 					it++;
@@ -1264,12 +1265,12 @@ namespace DalraDor.Emote
 					// latency and smooth.
 					if(strs.Length >= 8) {
 						Clipper.Set set = new Clipper.Set();
-						set.lv[0] = float.Parse(strs[0]);
-						set.lv[1] = float.Parse(strs[1]);
-						set.lv[2] = float.Parse(strs[2]);
-						set.lv[3] = float.Parse(strs[3]);
-						set.lv[4] = float.Parse(strs[4]);
-						set.lv[5] = float.Parse(strs[5]);
+						set.lv[0] = float.Parse(strs[0], CultureInfo.InvariantCulture);
+						set.lv[1] = float.Parse(strs[1], CultureInfo.InvariantCulture);
+						set.lv[2] = float.Parse(strs[2], CultureInfo.InvariantCulture);
+						set.lv[3] = float.Parse(strs[3], CultureInfo.InvariantCulture);
+						set.lv[4] = float.Parse(strs[4], CultureInfo.InvariantCulture);
+						set.lv[5] = float.Parse(strs[5], CultureInfo.InvariantCulture);
 						set.latency = int.Parse(strs[6]);
 						set.smooth = int.Parse(strs[7]);
 						lpClipper.SetDefault(set);
@@ -1290,12 +1291,12 @@ namespace DalraDor.Emote
 						Clipper.Set set = new Clipper.Set();
 						int	group = int.Parse(strs[0]);
 						string	dif = strs[1];
-						set.lv[0] = float.Parse(strs[2]);
-						set.lv[1] = float.Parse(strs[3]);
-						set.lv[2] = float.Parse(strs[4]);
-						set.lv[3] = float.Parse(strs[5]);
-						set.lv[4] = float.Parse(strs[6]);
-						set.lv[5] = float.Parse(strs[7]);
+						set.lv[0] = float.Parse(strs[2], CultureInfo.InvariantCulture);
+						set.lv[1] = float.Parse(strs[3], CultureInfo.InvariantCulture);
+						set.lv[2] = float.Parse(strs[4], CultureInfo.InvariantCulture);
+						set.lv[3] = float.Parse(strs[5], CultureInfo.InvariantCulture);
+						set.lv[4] = float.Parse(strs[6], CultureInfo.InvariantCulture);
+						set.lv[5] = float.Parse(strs[7], CultureInfo.InvariantCulture);
 						set.latency = int.Parse(strs[8]);
 						set.smooth = int.Parse(strs[9]);
 						lpClipper.Add(group, dif, set);

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using ProtoBuf;
 using UnityEngine;
 
@@ -131,11 +132,11 @@ namespace DalraDor.Emote
                                 {
                                     // Each point token is "y,x", with the output first. A token
                                     // with no comma leaves x at 0.
-                                    sPoint.y = float.Parse(array[0]);
+                                    sPoint.y = float.Parse(array[0], CultureInfo.InvariantCulture);
                                 }
                                 if (array.Length >= 2)
                                 {
-                                    sPoint.x = float.Parse(array[1]);
+                                    sPoint.x = float.Parse(array[1], CultureInfo.InvariantCulture);
                                     num = sPoint.x;
                                 }
                                 splineInfo.sp.Add(sPoint);

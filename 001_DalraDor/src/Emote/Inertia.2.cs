@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Globalization;
 using ProtoBuf;
 
 namespace DalraDor.Emote
@@ -129,14 +130,14 @@ namespace DalraDor.Emote
 					{
 						Material material = new Material();
 						material.var = node[0];
-						material.mass = float.Parse(node[1]);
-						material.k = float.Parse(node[2]);
-						material.reg = float.Parse(node[3]);
-						material.dt = float.Parse(node[4]);
-						material.r = float.Parse(node[5]);
+						material.mass = float.Parse(node[1], CultureInfo.InvariantCulture);
+						material.k = float.Parse(node[2], CultureInfo.InvariantCulture);
+						material.reg = float.Parse(node[3], CultureInfo.InvariantCulture);
+						material.dt = float.Parse(node[4], CultureInfo.InvariantCulture);
+						material.r = float.Parse(node[5], CultureInfo.InvariantCulture);
 						material.rev = int.Parse(node[6]) != 0;
-						material.scale = float.Parse(node[7]);
-						material.shift = float.Parse(node[8]);
+						material.scale = float.Parse(node[7], CultureInfo.InvariantCulture);
+						material.shift = float.Parse(node[8], CultureInfo.InvariantCulture);
 						materialMid.Add(material);
 					}
 					no++;
@@ -154,14 +155,14 @@ namespace DalraDor.Emote
 					{
 						Material material2 = new Material();
 						material2.var = node[0];
-						material2.mass = float.Parse(node[1]);
-						material2.k = float.Parse(node[2]);
-						material2.reg = float.Parse(node[3]);
-						material2.dt = float.Parse(node[4]);
-						material2.r = float.Parse(node[5]);
+						material2.mass = float.Parse(node[1], CultureInfo.InvariantCulture);
+						material2.k = float.Parse(node[2], CultureInfo.InvariantCulture);
+						material2.reg = float.Parse(node[3], CultureInfo.InvariantCulture);
+						material2.dt = float.Parse(node[4], CultureInfo.InvariantCulture);
+						material2.r = float.Parse(node[5], CultureInfo.InvariantCulture);
 						material2.rev = int.Parse(node[6]) != 0;
-						material2.scale = float.Parse(node[7]);
-						material2.shift = float.Parse(node[8]);
+						material2.scale = float.Parse(node[7], CultureInfo.InvariantCulture);
+						material2.shift = float.Parse(node[8], CultureInfo.InvariantCulture);
 						materialMin.Add(material2);
 					}
 					no++;
@@ -179,14 +180,14 @@ namespace DalraDor.Emote
 					{
 						Material material3 = new Material();
 						material3.var = node[0];
-						material3.mass = float.Parse(node[1]);
-						material3.k = float.Parse(node[2]);
-						material3.reg = float.Parse(node[3]);
-						material3.dt = float.Parse(node[4]);
-						material3.r = float.Parse(node[5]);
+						material3.mass = float.Parse(node[1], CultureInfo.InvariantCulture);
+						material3.k = float.Parse(node[2], CultureInfo.InvariantCulture);
+						material3.reg = float.Parse(node[3], CultureInfo.InvariantCulture);
+						material3.dt = float.Parse(node[4], CultureInfo.InvariantCulture);
+						material3.r = float.Parse(node[5], CultureInfo.InvariantCulture);
 						material3.rev = int.Parse(node[6]) != 0;
-						material3.scale = float.Parse(node[7]);
-						material3.shift = float.Parse(node[8]);
+						material3.scale = float.Parse(node[7], CultureInfo.InvariantCulture);
+						material3.shift = float.Parse(node[8], CultureInfo.InvariantCulture);
 						materialMax.Add(material3);
 					}
 					no++;
@@ -306,8 +307,8 @@ namespace DalraDor.Emote
                         InerDif id = new InerDif();
 						id.target = node[0];
 						id.src = node[1];
-						id.pow = float.Parse(node[2]);
-                        id.max = float.Parse(node[3]);
+						id.pow = float.Parse(node[2], CultureInfo.InvariantCulture);
+                        id.max = float.Parse(node[3], CultureInfo.InvariantCulture);
 						inerDif.Add(id);
 					}
 					no++;

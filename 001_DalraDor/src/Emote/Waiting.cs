@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using UnityEngine;
 
 namespace DalraDor.Emote
@@ -611,10 +612,10 @@ namespace DalraDor.Emote
             {
                 return;
             }
-            m.min = float.Parse(ns[0]);
+            m.min = float.Parse(ns[0], CultureInfo.InvariantCulture);
             if (ns.Length > 1)
             {
-                m.max = float.Parse(ns[1]);
+                m.max = float.Parse(ns[1], CultureInfo.InvariantCulture);
             }
             else
             {
