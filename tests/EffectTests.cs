@@ -241,6 +241,10 @@ public class EffectTests
         emote.ResetPauseInertia(0);
         emote.SetParam(0, new CommonVisualStatus { Position = new Vector3(30f, 0f, 0f) });
         Assert.Contains(Track("hair_x", 10), v => v > 1f);
+
+        // With the effects off the swing stops where it is and the hair rests.
+        emote.EnableEff(0, false);
+        Assert.All(Track("hair_x", 5), v => Assert.Equal(0f, v));
     }
 
     [Theory]

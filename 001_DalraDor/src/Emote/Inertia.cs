@@ -934,7 +934,7 @@ namespace DalraDor.Emote
 					bRet = true;
 				}
 			}
-			else if (bUpdateEff) {
+			else {
 				foreach (VAR key in Material.Values) {
 					key.pos = 0;
 					key.pow = 0;
