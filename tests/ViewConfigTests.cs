@@ -35,7 +35,8 @@ public class ViewConfigTests
     {
         TestHost.StartGame();
         ViewInfo info = new ViewInfo();
-        Assert.True(info.LoadFromFile("m2view.cnf"));
+        // Loading again reads the file anew.
+        Assert.True(info.LoadFromFile("m2view.cnf") && info.LoadFromFile("m2view.cnf"));
         MemoryStream stream = new MemoryStream();
         ProtoBuf.Serializer.Serialize(stream, info);
         string shipped = Path.Combine(TestHost.GameData, "Packages/game/M2CONFIG/ViewInfo.dat");
@@ -99,5 +100,26 @@ public class ViewConfigTests
         Assert.Equal(Chain.INTER.LINEAR, dif.GetLipTable(0, 1).inter);
         Assert.Equal(Chain.INTER.LINEAR, dif.GetLipTable(0, 2).inter);
         Assert.Null(dif.GetLipTable(0, 3));
+    }
+
+    [Fact]
+    public void ProfilesAndTablesKeepWhatTheyRead()
+    {
+        TestHost.StartGame();
+        Profile profile = new Profile();
+        Assert.False(profile.LoadFromFile("missing.prf", "hina_body.dif"));
+        // A character without motions is kept with none.
+        Assert.True(profile.LoadFromMemory("#charaname\n01 hina hina\n02 kana hina\n#motname\n01 1 wave hina_face.dif\n", "hina_body.dif"));
+        Assert.True(profile.GetMotionID(0, 0, out string id));
+        Assert.Equal("1", id);
+
+        // An empty list kept in a table reads back empty, so later lists compare against it.
+        InertiaTable table = new InertiaTable();
+        table.AddLR(new List<Inertia.Iner>());
+        MemoryStream stream = new MemoryStream();
+        ProtoBuf.Serializer.Serialize(stream, table);
+        stream.Position = 0;
+        table = ProtoBuf.Serializer.Deserialize<InertiaTable>(stream);
+        Assert.Equal(1, table.AddLR(new List<Inertia.Iner> { new Inertia.Iner { target = "hair_x" } }));
     }
 }

@@ -22,21 +22,21 @@ namespace DalraDor.Emote
         public class InerList
         {
             [ProtoMember(1)]
-            public List<Inertia.Iner> iner;
+            public List<Inertia.Iner> iner = new List<Inertia.Iner>();
         }
 
         [ProtoContract]
         public class InerEffectList
         {
             [ProtoMember(1)]
-            public Dictionary<string, List<string>> iner;
+            public Dictionary<string, List<string>> iner = new Dictionary<string, List<string>>();
         }
 
         [ProtoContract]
         public class InerMaterial
         {
             [ProtoMember(1)]
-            public List<Inertia.Material> material;
+            public List<Inertia.Material> material = new List<Inertia.Material>();
         }
 
         [ProtoMember(1)]

@@ -55,7 +55,7 @@ namespace DalraDor.Emote
             public string name;
             // C-M番号とファイル名
             [ProtoBuf.ProtoMember(3)]
-            public List<MotTable> mot;
+            public List<MotTable> mot = new List<MotTable>();
             // C-P番号
             [ProtoBuf.ProtoMember(4)]
             public List<string> psb;
@@ -84,9 +84,9 @@ namespace DalraDor.Emote
             // rows that have no fifth field.
             this.sDefBodyDif = defbody;
             ETLib et = new ETLib();
-            // The result of the load is ignored, and ReadInfo always returns true.
-            et.LoadFromFile(name);
-            return ReadInfo(et);
+            // A file that cannot be read still leaves an empty table, but the load reports false.
+            bool loaded = et.LoadFromFile(name);
+            return ReadInfo(et) && loaded;
         }
 
         //===========================================
@@ -289,10 +289,8 @@ namespace DalraDor.Emote
         //===========================================
         // [public] モーションID取得
         //===========================================
-        public bool GetMotionID(int ch, int mot, string id)
+        public bool GetMotionID(int ch, int mot, out string id)
         {
-            // id is a value parameter here, so the caller never sees the motion id; only the bool
-            // result reaches it.
             id = "";
             if (ch >= charaTable.Count)
             {
@@ -333,8 +331,8 @@ namespace DalraDor.Emote
             ReadMotion(et);
             // ビヘイビアの作成
             LoadDifTable();
-            // Both loaders go through every character's mot list. A character with no motname rows
-            // has a null mot, and they throw on it.
+            // Both loaders go through every character's mot list, which is empty for a character
+            // with no motname rows.
             LoadBodyTable();
             return true;
         }

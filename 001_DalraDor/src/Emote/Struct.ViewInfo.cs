@@ -108,8 +108,7 @@ namespace DalraDor.Emote
         }
 
         /// <summary>
-        /// Unload only resets the psb path and extension. ProfileMap and the tables keep earlier
-        /// entries, so a repeated profile name makes Dictionary.Add throw.
+        /// Unload empties ProfileMap and the tables first, so loading again reads the file anew.
         /// </summary>
         public bool LoadFromFile(string name)
         {
@@ -131,6 +130,11 @@ namespace DalraDor.Emote
         {
             sPsbPath = "";
             sPsbExt = "";
+            ProfileMap = null;
+            patternTable = null;
+            chainTable = null;
+            inerTable = new InertiaTable();
+            blinkLipTable = new BlinkLipTable();
         }
 
         /// <summary>
