@@ -148,6 +148,17 @@ public class EmoteTests
         emote.SkipEff(0);
         StandIn.RunFrame();
         Assert.False(emote.IsEff(0));
+
+        // A shift that is dropped with nothing else changing eases back over 20 frames.
+        Variable variable = new Variable(player);
+        variable.Regist("v");
+        variable.ApendShift("v", 10f, Chain.INTER.FIX, 0);
+        variable.Decode(false);
+        variable.ResetShift();
+        variable.Decode(false);
+        variable.SetFrame(10);
+        variable.Decode(false);
+        Assert.Equal(5f, player.GetVariable("v"));
     }
 
     [Fact]

@@ -460,6 +460,7 @@ namespace DalraDor.Emote
 					prm.update = true;
 					prm.shift_type = Chain.INTER.LINEAR;
 					prm.shift_frame = 20;
+					this.bUpdate = true;
 				}
 			}
 		}
