@@ -35,6 +35,10 @@ public class EmoteTests
         Assert.True(player.IsTimelinePlaying("normal"));
         Assert.Equal(1f, player.GetVariable("face_cheek"));
         Assert.Equal(2048, player.texWidth);
+        MotObject model = new MotObject();
+        model.LoadFromFile("emote/hina.psz");
+        Assert.True(model.Reload());
+        Assert.Single(model.texList);
 
         emote.SetFile(0, "sample,01,2,2,2:0");
         emote.Reset(0);

@@ -61,7 +61,8 @@ namespace DalraDor.Emote
 
             string basePath = Path.ChangeExtension(name, null);
             // Textures are numbered from _tex000 with no gap; the first missing index ends the
-            // list. PNG is tried before WebP.
+            // list. PNG is tried before WebP. A reload starts the list anew.
+            texList.Clear();
             for (int i = 0; ; i++)
             {
                 Texture2D tex = null;
@@ -79,7 +80,6 @@ namespace DalraDor.Emote
                 }
 
                 tex.wrapMode = TextureWrapMode.Clamp;
-                // The list is never cleared, so Reload and Copy add textures again.
                 texList.Add(tex);
             }
 
