@@ -85,6 +85,7 @@ namespace DalraDor.Emote
 		{
 			this.fDbtMin = min;
 			this.fDbtMax = max;
+			this.bUpdate = true;
 		}
 
 		/// <summary>
@@ -129,6 +130,11 @@ namespace DalraDor.Emote
 				// The DBT path ignores latency, pass time and the fMin..fMax area, and returns the
 				// 0..5 level clamped below at fLvScale[0].
 				end = true;
+				if (this.bUpdate)
+				{
+					this.MakeArr();
+					this.bUpdate = false;
+				}
 				this.currentTime = frame;
 				if (frame >= this.dwArrCount)
 				{
