@@ -60,10 +60,13 @@ namespace DalraDor.Emote
         }
 
         /// <summary>
-        /// Saves the emote settings each time a view is disposed.
+        /// Clears every bank, as Erase does, and saves the emote settings each time a view is
+        /// disposed.
         /// </summary>
         public void Dispose()
         {
+            foreach (BANKINFO k in mBank.Values)
+                (k.lpch).Clear();
             mBank.Clear();
             this.lpViewInfo = null;
             SingletonClass<EmoteConfig>.Instance.SaveSetting();
