@@ -34,24 +34,24 @@ namespace DalraDor.Emote
             public int _id;
 
             /// <summary>
-            /// Returns -1 only when a has fewer ranges. With a longer than b, the loop indexes past
-            /// b's end and throws. Equal ranges give 0.
+            /// Orders by the number of ranges, then by each range's min and max: -1 when a comes
+            /// first, +1 when b does. Equal ranges give 0.
             /// </summary>
             public static int Compare(Area a, Area b)
             {
-                if (a.m.Count < b.m.Count)
+                if (a.m.Count != b.m.Count)
                 {
-                    return -1;
+                    return a.m.Count < b.m.Count ? -1 : +1;
                 }
                 for (int i = 0; i < a.m.Count; i++)
                 {
-                    if (a.m[i].min < b.m[i].min)
+                    if (a.m[i].min != b.m[i].min)
                     {
-                        return +1;
+                        return a.m[i].min < b.m[i].min ? -1 : +1;
                     }
-                    if (a.m[i].max < b.m[i].max)
+                    if (a.m[i].max != b.m[i].max)
                     {
-                        return +1;
+                        return a.m[i].max < b.m[i].max ? -1 : +1;
                     }
                 }
                 return 0;
@@ -186,7 +186,8 @@ namespace DalraDor.Emote
                     line += 1;
                     // エリア指定の場合
                     int block = LoadSet(et, line, set);
-                    // A block of 0 lines means no body followed the tag, so the tag is skipped.
+                    // A block of 0 lines means no body followed the tag, so the tag is skipped and the
+                    // next line is read as it is.
                     if (block > 0)
                     {
                         line += block;
@@ -194,7 +195,6 @@ namespace DalraDor.Emote
                     }
                     else
                     {
-                        line++;
                         continue;
                     }
                 }
@@ -466,12 +466,20 @@ namespace DalraDor.Emote
         //============================================================================
         public void ResetSync()
         {
-            // Only the m counters are reset; the p and time counters keep their progress.
+            // The m, p and time counters all start again.
             foreach (var v in waitList)
             {
                 foreach (var m in v.Value._id_m)
                 {
                     m.Value.now = 0;
+                }
+                foreach (var p in v.Value._id_p)
+                {
+                    p.Value.now = 0;
+                }
+                foreach (var t in v.Value._id_time)
+                {
+                    t.Value.now = 0;
                 }
             }
         }
