@@ -48,7 +48,7 @@ namespace LXGWRuntimeFontPatch
         /// <summary>
         /// MB_YESNO | MB_ICONINFORMATION | MB_TOPMOST, so the prompt stays above the game window.
         /// </summary>
-        private const uint MessageBoxYesNoInformation = 0x00010044;
+        private const uint MessageBoxYesNoInformation = 0x00040044;
         /// <summary>
         /// IDYES; closing the box any other way counts as No.
         /// </summary>

@@ -567,7 +567,7 @@ namespace DalraDor.Emote
 
 		void DebugTime(Stopwatch stopwatch, string func)
 		{
-			UnityEngine.Debug.Log(string.Format("func : {0}", stopwatch.Elapsed.Ticks));
+			UnityEngine.Debug.Log(string.Format("{0} : {1}", func, stopwatch.Elapsed.Ticks));
 
 			// The watch is reset and restarted so the next call measures only the interval since
 			// this one.
