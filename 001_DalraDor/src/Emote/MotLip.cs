@@ -286,9 +286,9 @@ namespace DalraDor.Emote
 					{
 						// -maxlv is clamped between 20 and -GetSltLv and inverted, so louder
 						// frames give larger values; the result maps into 0.6..1.0 before the
-						// vtype scale. For example, with GetSltLv 60 and maxlv 40: Min(-60,-40) =
-						// -60, then Max(20,-60) - 20 = 0, level = -80 - 0 = -80, and -80 / -80 *
-						// 0.4 + 0.6 = 1.0.
+						// vtype scale. The levels are negative (sltlv -256 when unused): with
+						// GetSltLv -60, maxlv -20 gives 1.0, maxlv -40 gives 0.8 and maxlv -60
+						// gives 0.6.
 						float top = 20f;
 						float bottom = -this.lpLPBContainer.GetSltLv();
 						float level = global::UnityEngine.Mathf.Max(top, global::UnityEngine.Mathf.Min(bottom, -lipData.maxlv)) - top;
