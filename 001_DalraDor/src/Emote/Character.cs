@@ -498,7 +498,7 @@ public Character(int deffade, InerSpline spline, int w, int h)
 			sInterruptMotion = motname;
 		}
 	}
-	public void GetFile(out List<string> name) { name=sBaseName; }
+	public void GetFile(out List<string> name) { name=new List<string>(sBaseName); }
 	public void GetCharacter(out string ch) { ch=sCharaName; }
 	public void GetMotionName(out string mot) { mot=sMotName; }
 
