@@ -95,14 +95,15 @@ namespace DalraDor.Emote
 		/// </summary>
 		public float Decode(int frame, out bool end)
 		{
+			// Both paths rebuild the levels first when a setting has changed.
+			if (this.bUpdate)
+			{
+				this.MakeArr();
+				this.bUpdate = false;
+			}
 			if (this.lpLPBContainer != null)
 			{
 				end = true;
-				if (this.bUpdate)
-				{
-					this.MakeArr();
-					this.bUpdate = false;
-				}
 				// currentTime is recorded before the early returns, so GetPassTime still advances
 				// during latency and after the end.
 				this.currentTime = frame + this.dwPassTime;
@@ -130,11 +131,6 @@ namespace DalraDor.Emote
 				// The DBT path ignores latency, pass time and the fMin..fMax area, and returns the
 				// 0..5 level clamped below at fLvScale[0].
 				end = true;
-				if (this.bUpdate)
-				{
-					this.MakeArr();
-					this.bUpdate = false;
-				}
 				this.currentTime = frame;
 				if (frame >= this.dwArrCount)
 				{

@@ -416,10 +416,6 @@ namespace DalraDor.Emote
                             m.name = info[2];
                             m.dif = info[3];
                             m.body = idif;
-                            if (v.mot == null)
-                            {
-                                v.mot = new List<MotTable>();
-                            }
                             v.mot.Add(m);
                         }
                     }
