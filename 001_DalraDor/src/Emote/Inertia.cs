@@ -153,17 +153,17 @@ namespace DalraDor.Emote
 					et.GetNodeArray(no, out node);
 					if (node.Length >= 9)
 					{
-						Material material2 = new Material();
-						material2.var = node[0];
-						material2.mass = float.Parse(node[1], CultureInfo.InvariantCulture);
-						material2.k = float.Parse(node[2], CultureInfo.InvariantCulture);
-						material2.reg = float.Parse(node[3], CultureInfo.InvariantCulture);
-						material2.dt = float.Parse(node[4], CultureInfo.InvariantCulture);
-						material2.r = float.Parse(node[5], CultureInfo.InvariantCulture);
-						material2.rev = int.Parse(node[6]) != 0;
-						material2.scale = float.Parse(node[7], CultureInfo.InvariantCulture);
-						material2.shift = float.Parse(node[8], CultureInfo.InvariantCulture);
-						materialMin.Add(material2);
+						Material material = new Material();
+						material.var = node[0];
+						material.mass = float.Parse(node[1], CultureInfo.InvariantCulture);
+						material.k = float.Parse(node[2], CultureInfo.InvariantCulture);
+						material.reg = float.Parse(node[3], CultureInfo.InvariantCulture);
+						material.dt = float.Parse(node[4], CultureInfo.InvariantCulture);
+						material.r = float.Parse(node[5], CultureInfo.InvariantCulture);
+						material.rev = int.Parse(node[6]) != 0;
+						material.scale = float.Parse(node[7], CultureInfo.InvariantCulture);
+						material.shift = float.Parse(node[8], CultureInfo.InvariantCulture);
+						materialMin.Add(material);
 					}
 					no++;
 				}
@@ -178,17 +178,17 @@ namespace DalraDor.Emote
 					et.GetNodeArray(no, out node);
 					if (node.Length >= 9)
 					{
-						Material material3 = new Material();
-						material3.var = node[0];
-						material3.mass = float.Parse(node[1], CultureInfo.InvariantCulture);
-						material3.k = float.Parse(node[2], CultureInfo.InvariantCulture);
-						material3.reg = float.Parse(node[3], CultureInfo.InvariantCulture);
-						material3.dt = float.Parse(node[4], CultureInfo.InvariantCulture);
-						material3.r = float.Parse(node[5], CultureInfo.InvariantCulture);
-						material3.rev = int.Parse(node[6]) != 0;
-						material3.scale = float.Parse(node[7], CultureInfo.InvariantCulture);
-						material3.shift = float.Parse(node[8], CultureInfo.InvariantCulture);
-						materialMax.Add(material3);
+						Material material = new Material();
+						material.var = node[0];
+						material.mass = float.Parse(node[1], CultureInfo.InvariantCulture);
+						material.k = float.Parse(node[2], CultureInfo.InvariantCulture);
+						material.reg = float.Parse(node[3], CultureInfo.InvariantCulture);
+						material.dt = float.Parse(node[4], CultureInfo.InvariantCulture);
+						material.r = float.Parse(node[5], CultureInfo.InvariantCulture);
+						material.rev = int.Parse(node[6]) != 0;
+						material.scale = float.Parse(node[7], CultureInfo.InvariantCulture);
+						material.shift = float.Parse(node[8], CultureInfo.InvariantCulture);
+						materialMax.Add(material);
 					}
 					no++;
 				}
@@ -220,9 +220,9 @@ namespace DalraDor.Emote
 					et.GetNodeArray(no, out node);
 					if (node.Length >= 1)
 					{
-						Iner iner2 = new Iner();
-						iner2.target = node[0];
-						inerLR.Add(iner2);
+						Iner iner = new Iner();
+						iner.target = node[0];
+						inerLR.Add(iner);
 					}
 					no++;
 				}
@@ -249,9 +249,8 @@ namespace DalraDor.Emote
 						}
 						else
 						{
-							List<string> value = new List<string>();
-							inerLV.Add(key, value);
-							list = inerLV[key];
+							list = new List<string>();
+							inerLV.Add(key, list);
 						}
 					}
 					else if (node.Length != 0 && list != null)
@@ -266,28 +265,27 @@ namespace DalraDor.Emote
 			while ((no = et.SearchTag("inertia_enable", tagCount)) != -1)
 			{
 				no++;
-				List<string> list2 = null;
+				List<string> list = null;
 				while (!et.IsBlockEnd(no))
 				{
 					et.GetNodeArray(no, out node);
 					if (et.IsPattern(no))
 					{
-						list2 = null;
-						string key2 = node[0].Substring(1);
-						if (inerEnable.ContainsKey(key2))
+						list = null;
+						string key = node[0].Substring(1);
+						if (inerEnable.ContainsKey(key))
 						{
-							list2 = inerEnable[key2];
+							list = inerEnable[key];
 						}
 						else
 						{
-							List<string> value2 = new List<string>();
-							inerEnable.Add(key2, value2);
-							list2 = inerEnable[key2];
+							list = new List<string>();
+							inerEnable.Add(key, list);
 						}
 					}
-					else if (node.Length != 0 && list2 != null)
+					else if (node.Length != 0 && list != null)
 					{
-						list2.Add(node[0]);
+						list.Add(node[0]);
 					}
 					no++;
 				}
