@@ -73,24 +73,24 @@ namespace DalraDor.Emote
         /// </summary>
         public void ReadInfo(string inf)
         {
-            ETLib eTLib = new ETLib();
-            if (!eTLib.LoadFromFile(inf))
+            ETLib et = new ETLib();
+            if (!et.LoadFromFile(inf))
             {
                 return;
             }
             sInfoFile = inf;
             int i = 0;
-            Dictionary<string, SplineInfo> dictionary = null;
-            bool flag = false;
-            while (!eTLib.IsEnd(i))
+            Dictionary<string, SplineInfo> curves = null;
+            bool loop = false;
+            while (!et.IsEnd(i))
             {
-                if (eTLib.IsTag(i))
+                if (et.IsTag(i))
                 {
                     // The loop flag and the rows' curves apply only to the tag that set them.
-                    flag = false;
-                    dictionary = null;
+                    loop = false;
+                    curves = null;
                     SplineData splineData = new SplineData();
-                    eTLib.GetNodeArray(i, out string[] node);
+                    et.GetNodeArray(i, out string[] node);
                     if (node.Length >= 1)
                     {
                         string key = node[0].Substring(1);
@@ -102,42 +102,42 @@ namespace DalraDor.Emote
                                 if (node[j] == "loop")
                                 {
                                     splineData.loop = true;
-                                    flag = true;
+                                    loop = true;
                                 }
                             }
                             this.splineData.Add(key, splineData);
                             // Variable rows are only collected after a tag was accepted. Rows
                             // before the first tag, or under a duplicate tag, are skipped.
-                            dictionary = splineData.info;
+                            curves = splineData.info;
                         }
                     }
                 }
-                else if (dictionary != null)
+                else if (curves != null)
                 {
-                    eTLib.GetNodeArray(i, out string[] node);
+                    et.GetNodeArray(i, out string[] node);
                     if (node.Length >= 1)
                     {
                         SplineInfo splineInfo = new SplineInfo();
-                        if (!dictionary.ContainsKey(node[0]))
+                        if (!curves.ContainsKey(node[0]))
                         {
-                            float num = 0f;
+                            float period = 0f;
                             for (int k = 1; k < node.Length; k++)
                             {
                                 SPoint sPoint = new SPoint();
                                 sPoint.x = 0f;
                                 sPoint.y = 0f;
-                                sPoint.b = (sPoint.c = (sPoint.d = 0f));
-                                string[] array = node[k].Split(',');
-                                if (array.Length >= 1)
+                                sPoint.b = sPoint.c = sPoint.d = 0f;
+                                string[] fields = node[k].Split(',');
+                                if (fields.Length >= 1)
                                 {
                                     // Each point token is "y,x", with the output first. A token
                                     // with no comma leaves x at 0.
-                                    sPoint.y = float.Parse(array[0], CultureInfo.InvariantCulture);
+                                    sPoint.y = float.Parse(fields[0], CultureInfo.InvariantCulture);
                                 }
-                                if (array.Length >= 2)
+                                if (fields.Length >= 2)
                                 {
-                                    sPoint.x = float.Parse(array[1], CultureInfo.InvariantCulture);
-                                    num = sPoint.x;
+                                    sPoint.x = float.Parse(fields[1], CultureInfo.InvariantCulture);
+                                    period = sPoint.x;
                                 }
                                 splineInfo.sp.Add(sPoint);
                             }
@@ -145,20 +145,20 @@ namespace DalraDor.Emote
                             // last x. With x 0,10,20, the appended points are 30,40: the copy of a
                             // first point at 0 would fall on the seam (20) and is left out, so GetPos
                             // can wrap inside one full period without a seam.
-                            if (flag)
+                            if (loop)
                             {
                                 int count = splineInfo.sp.Count;
-                                num = splineInfo.sp[count - 1].x;
+                                period = splineInfo.sp[count - 1].x;
                                 for (int l = splineInfo.sp[0].x == 0f ? 1 : 0; l < count; l++)
                                 {
-                                    SPoint sPoint2 = new SPoint();
-                                    float num2 = (sPoint2.x = splineInfo.sp[l].x + num);
-                                    sPoint2.y = splineInfo.sp[l].y;
-                                    sPoint2.b = (sPoint2.c = (sPoint2.d = 0f));
-                                    splineInfo.sp.Add(sPoint2);
+                                    SPoint copy = new SPoint();
+                                    copy.x = splineInfo.sp[l].x + period;
+                                    copy.y = splineInfo.sp[l].y;
+                                    copy.b = copy.c = copy.d = 0f;
+                                    splineInfo.sp.Add(copy);
                                 }
                             }
-                            dictionary.Add(node[0], splineInfo);
+                            curves.Add(node[0], splineInfo);
                         }
                     }
                 }
@@ -195,75 +195,75 @@ namespace DalraDor.Emote
             {
                 return false;
             }
-            KeyValuePair<string, SplineInfo> keyValuePair = default(KeyValuePair<string, SplineInfo>);
-            int num = 0;
+            KeyValuePair<string, SplineInfo> curve = default(KeyValuePair<string, SplineInfo>);
+            int seg = 0;
             foreach (KeyValuePair<string, SplineInfo> item in info)
             {
-                if (num >= no)
+                if (seg >= no)
                 {
                     break;
                 }
-                keyValuePair = item;
-                num = num + 1;
+                curve = item;
+                seg++;
             }
-            if (num != no || num == 0)
+            if (seg != no || seg == 0)
             {
                 return false;
             }
-            varname = keyValuePair.Key;
-            List<SPoint> sp = keyValuePair.Value.sp;
+            varname = curve.Key;
+            List<SPoint> sp = curve.Value.sp;
             int count = sp.Count;
-            num = 0;
+            seg = 0;
             if (splineData[name].loop)
             {
                 // Looping input is cut to whole units before wrapping. With a doubled period of 20
                 // (last original x is 20, sp[count-2].x is 30), y = 47 becomes 47 % 20 + 20 = 27,
                 // which lands in the second copy.
-                int num2 = (int)y;
-                int num3 = (int)sp[count - 2].x;
-                if (num2 >= num3)
+                int whole = (int)y;
+                int wrapAt = (int)sp[count - 2].x;
+                if (whole >= wrapAt)
                 {
-                    num2 %= (int)sp[(count - 1) / 2].x;
-                    num2 += (int)sp[(count - 1) / 2].x;
+                    whole %= (int)sp[(count - 1) / 2].x;
+                    whole += (int)sp[(count - 1) / 2].x;
                 }
-                y = num2;
-                num = 0;
-                for (; num < count && !(y < sp[num].x); num++)
+                y = whole;
+                seg = 0;
+                for (; seg < count && !(y < sp[seg].x); seg++)
                 {
                 }
-                if (num >= count)
+                if (seg >= count)
                 {
-                    num = count;
+                    seg = count;
                     y = sp[count - 1].x;
                 }
-                if (num > 0)
+                if (seg > 0)
                 {
-                    num--;
+                    seg--;
                 }
             }
             else
             {
-                num = 0;
-                for (; num < count && !(y < sp[num].x); num++)
+                seg = 0;
+                for (; seg < count && !(y < sp[seg].x); seg++)
                 {
                 }
                 // Input past the last point clamps to the end value instead of extrapolating.
-                if (num >= count)
+                if (seg >= count)
                 {
-                    num = count;
+                    seg = count;
                     y = sp[count - 1].x;
                 }
-                if (num > 0)
+                if (seg > 0)
                 {
-                    num--;
+                    seg--;
                 }
             }
             // Horner-free cubic y + b·t + c·t² + d·t³, where t is the offset from the segment
             // start.
-            float num4 = y - sp[num].x;
-            float num5 = num4 * num4;
-            float num6 = num4 * num4 * num4;
-            _out = sp[num].y + sp[num].b * num4 + sp[num].c * num5 + sp[num].d * num6;
+            float t = y - sp[seg].x;
+            float t2 = t * t;
+            float t3 = t * t * t;
+            _out = sp[seg].y + sp[seg].b * t + sp[seg].c * t2 + sp[seg].d * t3;
             return true;
         }
 
@@ -287,19 +287,19 @@ namespace DalraDor.Emote
                 {
                     continue;
                 }
-                foreach (KeyValuePair<string, SplineInfo> item2 in item.Value.info)
+                foreach (KeyValuePair<string, SplineInfo> curve in item.Value.info)
                 {
-                    SplineInfo value = item2.Value;
-                    int num = value.sp.Count - 1;
-                    int num2 = num - 1;
-                    if (num < 2)
+                    SplineInfo value = curve.Value;
+                    int last = value.sp.Count - 1;
+                    int beforeLast = last - 1;
+                    if (last < 2)
                     {
                         continue;
                     }
                     List<SPoint> sp = value.sp;
                     sp[0].d = sp[1].x - sp[0].x;
                     sp[1].c = (sp[1].y - sp[0].y) / sp[0].d;
-                    for (int i = 1; i <= num2; i++)
+                    for (int i = 1; i <= beforeLast; i++)
                     {
                         sp[i].d = sp[i + 1].x - sp[i].x;
                         sp[i].b = 2f * (sp[i - 1].d + sp[i].d);
@@ -308,43 +308,42 @@ namespace DalraDor.Emote
                     }
                     // End rows come from third-difference end conditions when there are at least 4
                     // points. With exactly 3 points the curvature at the ends is forced to zero.
-                    sp[0].b = 0f - sp[0].d;
-                    sp[num].b = 0f - sp[num - 1].d;
-                    if (num == 2)
+                    sp[0].b = -sp[0].d;
+                    sp[last].b = -sp[last - 1].d;
+                    if (last == 2)
                     {
                         sp[0].c = 0f;
-                        sp[num].c = 0f;
+                        sp[last].c = 0f;
                     }
                     else
                     {
                         sp[0].c = sp[2].c / (sp[3].x - sp[1].x) - sp[1].c / (sp[2].x - sp[0].x);
-                        sp[num].c = sp[num - 1].c / (sp[num].x - sp[num - 2].x) - sp[num - 2].c / (sp[num - 1].x - sp[num - 3].x);
+                        sp[last].c = sp[last - 1].c / (sp[last].x - sp[last - 2].x) - sp[last - 2].c / (sp[last - 1].x - sp[last - 3].x);
                         sp[0].c = sp[0].c * Mathf.Pow(sp[0].d, 2f) / (sp[3].x - sp[1].x);
-                        sp[num].c = (0f - sp[num].c) * Mathf.Pow(sp[num - 1].d, 2f) / (sp[num].x - sp[num - 3].x);
+                        sp[last].c = -sp[last].c * Mathf.Pow(sp[last - 1].d, 2f) / (sp[last].x - sp[last - 3].x);
                     }
                     // Forward elimination, then back substitution. The order matters because each
                     // row uses the row before it.
-                    for (int j = 1; j <= num; j++)
+                    for (int j = 1; j <= last; j++)
                     {
-                        float num3 = sp[j - 1].d / sp[j - 1].b;
-                        sp[j].b -= num3 * sp[j - 1].d;
-                        sp[j].c -= num3 * sp[j - 1].c;
+                        float factor = sp[j - 1].d / sp[j - 1].b;
+                        sp[j].b -= factor * sp[j - 1].d;
+                        sp[j].c -= factor * sp[j - 1].c;
                     }
-                    sp[num].c /= sp[num].b;
-                    for (int num4 = num - 1; num4 >= 0; num4--)
+                    sp[last].c /= sp[last].b;
+                    for (int row = last - 1; row >= 0; row--)
                     {
-                        sp[num4].c = (sp[num4].c - sp[num4].d * sp[num4 + 1].c) / sp[num4].b;
+                        sp[row].c = (sp[row].c - sp[row].d * sp[row + 1].c) / sp[row].b;
                     }
                     // The last point gets a slope so that evaluating past it continues smoothly.
-                    sp[num].b = (sp[num].y - sp[num2].y) / sp[num2].d + sp[num2].d * (sp[num2].c + 2f * sp[num].c);
-                    for (int k = 0; k <= num2; k++)
+                    sp[last].b = (sp[last].y - sp[beforeLast].y) / sp[beforeLast].d + sp[beforeLast].d * (sp[beforeLast].c + 2f * sp[last].c);
+                    for (int k = 0; k <= beforeLast; k++)
                     {
                         sp[k].b = (sp[k + 1].y - sp[k].y) / sp[k].d - sp[k].d * (sp[k + 1].c + 2f * sp[k].c);
                         sp[k].d = (sp[k + 1].c - sp[k].c) / sp[k].d;
                         sp[k].c = 3f * sp[k].c;
                     }
-                    sp[num].c = sp[num].c;
-                    sp[num].d = sp[num - 1].d;
+                    sp[last].d = sp[last - 1].d;
                 }
             }
         }
