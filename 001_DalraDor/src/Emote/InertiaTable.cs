@@ -73,10 +73,10 @@ namespace DalraDor.Emote
             {
                 this.inerDifList = new List<InerDifList>();
             }
-            int num = SearchDif(diflist);
-            if (num >= 0)
+            int index = SearchDif(diflist);
+            if (index >= 0)
             {
-                return num;
+                return index;
             }
             InerDifList inerDifList = new InerDifList();
             inerDifList.inerDif = diflist;
@@ -138,10 +138,10 @@ namespace DalraDor.Emote
             {
                 inerLRList = new List<InerList>();
             }
-            int num = SearchLR(diflist);
-            if (num >= 0)
+            int index = SearchLR(diflist);
+            if (index >= 0)
             {
-                return num;
+                return index;
             }
             InerList inerList = new InerList();
             inerList.iner = diflist;
@@ -187,10 +187,10 @@ namespace DalraDor.Emote
             {
                 inerUDList = new List<InerList>();
             }
-            int num = SearchUD(diflist);
-            if (num >= 0)
+            int index = SearchUD(diflist);
+            if (index >= 0)
             {
-                return num;
+                return index;
             }
             InerList inerList = new InerList();
             inerList.iner = diflist;
@@ -220,10 +220,10 @@ namespace DalraDor.Emote
             {
                 inerLVList = new List<InerEffectList>();
             }
-            int num = SearchLV(diflist);
-            if (num >= 0)
+            int index = SearchLV(diflist);
+            if (index >= 0)
             {
-                return num;
+                return index;
             }
             InerEffectList inerEffectList = new InerEffectList();
             inerEffectList.iner = diflist;
@@ -283,10 +283,10 @@ namespace DalraDor.Emote
             {
                 inerEnableList = new List<InerEffectList>();
             }
-            int num = SearchEnable(diflist);
-            if (num >= 0)
+            int index = SearchEnable(diflist);
+            if (index >= 0)
             {
-                return num;
+                return index;
             }
             InerEffectList inerEffectList = new InerEffectList();
             inerEffectList.iner = diflist;
@@ -316,10 +316,10 @@ namespace DalraDor.Emote
             {
                 materialMidList = new List<InerMaterial>();
             }
-            int num = SearchMatMid(material);
-            if (num >= 0)
+            int index = SearchMatMid(material);
+            if (index >= 0)
             {
-                return num;
+                return index;
             }
             InerMaterial inerMaterial = new InerMaterial();
             inerMaterial.material = material;
@@ -397,10 +397,10 @@ namespace DalraDor.Emote
             {
                 materialMinList = new List<InerMaterial>();
             }
-            int num = SearchMatMin(material);
-            if (num >= 0)
+            int index = SearchMatMin(material);
+            if (index >= 0)
             {
-                return num;
+                return index;
             }
             InerMaterial inerMaterial = new InerMaterial();
             inerMaterial.material = material;
@@ -430,10 +430,10 @@ namespace DalraDor.Emote
             {
                 materialMaxList = new List<InerMaterial>();
             }
-            int num = SearchMatMax(material);
-            if (num >= 0)
+            int index = SearchMatMax(material);
+            if (index >= 0)
             {
-                return num;
+                return index;
             }
             InerMaterial inerMaterial = new InerMaterial();
             inerMaterial.material = material;

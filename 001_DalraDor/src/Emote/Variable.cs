@@ -188,7 +188,7 @@ namespace DalraDor.Emote
 				varInfo.frame_end = this.dwFrame + (uint)frame;
 				// With several points, scale spans the whole path across the duration. For
 				// example, 3 points give scale 2, so each segment takes half the frames.
-				varInfo.scale = (float)(prm.Count - 1);
+				varInfo.scale = prm.Count - 1;
 				varInfo.speed = prmInfo.speed;
 				varInfo.prmscale = prmInfo.prmscale;
 				varInfo.prmscale_first = scl;
@@ -206,7 +206,7 @@ namespace DalraDor.Emote
 				existing.type = eff;
 				existing.frame_start = this.dwFrame;
 				existing.frame_end = this.dwFrame + (uint)frame;
-				existing.scale = (float)(prm.Count - 1);
+				existing.scale = prm.Count - 1;
 				existing.speed = prmInfo.speed;
 				existing.prmscale = prmInfo.prmscale;
 				existing.prmscale_first = scl;
@@ -251,10 +251,10 @@ namespace DalraDor.Emote
 			// Remap runs first so the values from transitions written below take precedence over
 			// resting positions this frame.
 			this.Remap();
-			foreach (string text in this.VarMap.Keys)
+			foreach (string name in this.VarMap.Keys)
 			{
 				float p = 0f;
-				Variable.VarInfo varInfo = this.VarMap[text];
+				Variable.VarInfo varInfo = this.VarMap[name];
 				if (this.bEff)
 				{
 					if (varInfo.skip | force_fix)
@@ -296,10 +296,10 @@ namespace DalraDor.Emote
 				{
 					this.lpPlayer.SetVariable(varInfo.utf8, this.GetVal(varInfo.utf8, p), 0f, 0f);
 				}
-				if (this.PrmList.ContainsKey(text))
+				if (this.PrmList.ContainsKey(name))
 				{
 					// The shift is subtracted so that pos stays unshifted while p includes it.
-					this.PrmList[text].pos = p - this.PrmList[text].shift;
+					this.PrmList[name].pos = p - this.PrmList[name].shift;
 				}
 				else
 				{
@@ -312,30 +312,30 @@ namespace DalraDor.Emote
 					prm.update = false;
 					prm.shift_type = Chain.INTER.FIX;
 					prm.shift_frame = 0;
-					this.PrmList.Add(text, prm);
+					this.PrmList.Add(name, prm);
 				}
 			}
 			if (this.bEff)
 			{
-				bool flag;
+				bool removed;
 				// Removing an entry breaks the enumeration, so the scan restarts after each
 				// removal. An entry that reports end_reserve is marked end here and removed on the
 				// next Decode, which lets its final value be applied for one frame first.
 				do
 				{
-					flag = false;
+					removed = false;
 					foreach (string key in this.VarMap.Keys)
 					{
 						if (this.VarMap[key].end)
 						{
 							this.VarMap.Remove(key);
-							flag = true;
+							removed = true;
 							break;
 						}
 						this.VarMap[key].end = this.VarMap[key].end_reserve;
 					}
 				}
-				while (flag);
+				while (removed);
 				return;
 			}
 			this.VarMap.Clear();
@@ -619,7 +619,7 @@ namespace DalraDor.Emote
 			{
 				return 0f;
 			}
-			float pos = (float)elapsed / (float)length * speed;
+			float pos = (float)elapsed / length * speed;
 			if (pos < 0f)
 			{
 				pos = 0f;
@@ -652,7 +652,7 @@ namespace DalraDor.Emote
 				end = true;
 				return fin;
 			}
-			float rate = pos - (float)index;
+			float rate = pos - index;
 			return (prm[index + 1] - prm[index]) * rate + prm[index];
 		}
 
@@ -675,11 +675,11 @@ namespace DalraDor.Emote
 				end = true;
 				return fin;
 			}
-			float rate = pos - (float)index;
+			float rate = pos - index;
 			float diff = prm[index + 1] - prm[index];
 			// The sine curve starts fast and ends slow. For example, a rate of 0.5 gives about
 			// 0.707 of the difference.
-			float curve = Mathf.Sin(rate * 1.5707964f);
+			float curve = Mathf.Sin(rate * Mathf.PI * 0.5f);
 			return diff * curve + prm[index];
 		}
 
@@ -702,11 +702,11 @@ namespace DalraDor.Emote
 				end = true;
 				return fin;
 			}
-			float rate = pos - (float)index;
+			float rate = pos - index;
 			float diff = prm[index + 1] - prm[index];
 			// One minus cosine starts slow and ends fast. For example, a rate of 0.5 gives about
 			// 0.293.
-			float curve = 1f - Mathf.Cos(rate * 1.5707964f);
+			float curve = 1f - Mathf.Cos(rate * Mathf.PI * 0.5f);
 			return diff * curve + prm[index];
 		}
 
@@ -729,10 +729,10 @@ namespace DalraDor.Emote
 				end = true;
 				return fin;
 			}
-			float rate = pos - (float)index;
+			float rate = pos - index;
 			float diff = prm[index + 1] - prm[index];
 			// A half-cosine eases both ends and reaches exactly 0.5 at the midpoint.
-			float curve = 1f - (Mathf.Cos(rate * 3.1415927f) * 0.5f + 0.5f);
+			float curve = 1f - (Mathf.Cos(rate * Mathf.PI) * 0.5f + 0.5f);
 			return diff * curve + prm[index];
 		}
 
