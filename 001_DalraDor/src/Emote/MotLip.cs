@@ -37,7 +37,7 @@ namespace DalraDor.Emote
 
 		~MotLip()
 		{
-			this.Clearnup();
+			this.Cleanup();
 		}
 
 		/// <summary>
@@ -46,7 +46,7 @@ namespace DalraDor.Emote
 		/// </summary>
 		public bool Load(byte[] lpb_buff, byte[] dbt_buff)
 		{
-			this.Clearnup();
+			this.Cleanup();
 			if (lpb_buff != null)
 			{
 				this.lpLPBContainer = new LPBContainer();
@@ -65,7 +65,7 @@ namespace DalraDor.Emote
 			}
 			if (this.lpLPBContainer == null && this.lpDBTContainer == null)
 			{
-				this.Clearnup();
+				this.Cleanup();
 				return false;
 			}
 			this.MakeArr();
@@ -287,9 +287,9 @@ namespace DalraDor.Emote
 						// gives 0.6.
 						float top = 20f;
 						float bottom = -this.lpLPBContainer.GetSltLv();
-						float level = global::UnityEngine.Mathf.Max(top, global::UnityEngine.Mathf.Min(bottom, -lipData.maxlv)) - top;
+						float level = Mathf.Max(top, Mathf.Min(bottom, -lipData.maxlv)) - top;
 						level = bottom - top - level;
-						this.lpArr[i] = (level / (bottom - top) * 0.4f + 0.6f) * this.fLvScale[(int)lipData.vtype];
+						this.lpArr[i] = (level / (bottom - top) * 0.4f + 0.6f) * this.fLvScale[lipData.vtype];
 					}
 				}
 			}
@@ -308,7 +308,7 @@ namespace DalraDor.Emote
 				for (int j = 0; j < this.dwArrCount; j++)
 				{
 					int value = this.lpDBTContainer.Get(j);
-					this.lpArr[j] = (global::UnityEngine.Mathf.Clamp((float)value, this.fDbtMin, this.fDbtMax) - this.fDbtMin) / range * 5f;
+					this.lpArr[j] = (Mathf.Clamp(value, this.fDbtMin, this.fDbtMax) - this.fDbtMin) / range * 5f;
 				}
 			}
 			// This is a centred moving average over 2*nFadeTime+1 frames, read from the unsmoothed
@@ -330,7 +330,7 @@ namespace DalraDor.Emote
 					{
 						sum += this.lpTmp[start + l];
 					}
-					sum /= (float)(this.nFadeTime * 2 + 1);
+					sum /= this.nFadeTime * 2 + 1;
 					this.lpArr[pos] = sum;
 					pos++;
 					start++;
@@ -338,7 +338,7 @@ namespace DalraDor.Emote
 			}
 		}
 
-		public void Clearnup()
+		public void Cleanup()
 		{
 			this.lpLPBContainer = null;
 			this.lpDBTContainer = null;

@@ -13,12 +13,12 @@ namespace DalraDor.Emote
 
 		~MotLipCsv()
 		{
-			this.Clearnup();
+			this.Cleanup();
 		}
 
 		public bool Load(string buff)
 		{
-			this.Clearnup();
+			this.Cleanup();
 			this.csvContainer.Load(buff);
 			return true;
 		}
@@ -29,14 +29,14 @@ namespace DalraDor.Emote
 		/// </summary>
 		public bool Decode(uint frame, out float lv)
 		{
-			bool result = false;
+			bool notFound = false;
 			this.currentTime = frame;
 			if (!this.csvContainer.TryGet(this.currentTime, out lv))
 			{
-				result = true;
+				notFound = true;
 			}
-			lv = Mathf.Min(1f, lv / 1f);
-			return !result;
+			lv = Mathf.Min(fMax, lv / fMax);
+			return !notFound;
 		}
 
 		public void SetStartTime(uint time)
@@ -54,7 +54,7 @@ namespace DalraDor.Emote
 			return (int)this.currentTime;
 		}
 
-		private void Clearnup()
+		private void Cleanup()
 		{
 			this.csvContainer.Clear();
 			this.passTime = 0U;

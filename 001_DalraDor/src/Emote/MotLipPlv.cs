@@ -15,12 +15,12 @@ namespace DalraDor.Emote
 
 		~MotLipPlv()
 		{
-			this.Clearnup();
+			this.Cleanup();
 		}
 
 		public bool Load(byte[] buff)
 		{
-			this.Clearnup();
+			this.Cleanup();
 			// Anything shorter than the 16-byte header is rejected, and the old table has already
 			// been cleared.
 			if (buff.Length < 16)
@@ -72,18 +72,18 @@ namespace DalraDor.Emote
 			// stream_cnt and the method returns 0.
 			time -= this.start_time;
 			uint index = time / (uint)this.stream_tick;
-			if ((long)index >= (long)this.stream_cnt)
+			if (index >= this.stream_cnt)
 			{
 				return 0;
 			}
 			int j;
 			for (j = 0; j < arr.Length; j++)
 			{
-				if ((long)index >= (long)this.stream_cnt)
+				if (index >= this.stream_cnt)
 				{
 					break;
 				}
-				arr[j] = (int)this.lvTable[(int)index];
+				arr[j] = this.lvTable[index];
 				index += 1U;
 			}
 			this.passTime = time;
@@ -121,7 +121,7 @@ namespace DalraDor.Emote
 			return this.passTime;
 		}
 
-		private void Clearnup()
+		private void Cleanup()
 		{
 			this.lvTable = null;
 		}
