@@ -2107,7 +2107,7 @@ public Character(int deffade, InerSpline spline, int w, int h)
 
 				// Levels and enables are registered again from the dif info, then overridden by
 				// the config values for the keys this character tracks.
-				lpIner.ClearInertiaLebel();
+				lpIner.ClearInertiaLabel();
 				Inertia Leveldata = lpDifInfo.GetInertiaInfo();
 
 				if (Leveldata != null)
@@ -2116,7 +2116,7 @@ public Character(int deffade, InerSpline spline, int w, int h)
 					{
 						for (int j = 0; j < list.Value.Count; j++)
 						{
-							lpIner.RegistInertiaLebel(list.Key, list.Value[j]);
+							lpIner.RegistInertiaLabel(list.Key, list.Value[j]);
 						}
 					}
 

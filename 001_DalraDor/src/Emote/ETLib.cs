@@ -232,7 +232,7 @@ namespace DalraDor.Emote
         /// <summary>
         /// タグ検索:再帰でやっちゃだめなやつ
         /// </summary>
-        int SearchTag2(string tag, int line)
+        int SearchTagFrom(string tag, int line)
         {
             for (; ; line++)
             {
@@ -308,12 +308,11 @@ namespace DalraDor.Emote
         private void Include()
         {
             int tag_no = 0;
-            int work_no = 0;
             // Included text is appended after this end. Its own include tags were expanded when it
             // was loaded, so only the tags before the end are followed.
             int end = editText.GetLineCnt();
 
-            while ((tag_no = SearchTag2("include", tag_no)) != -1 && tag_no < end)
+            while ((tag_no = SearchTagFrom("include", tag_no)) != -1 && tag_no < end)
             {
                 // Searching continues past the current tag, so the same include is not processed
                 // again.
@@ -338,8 +337,6 @@ namespace DalraDor.Emote
                         }
                     }
                 }
-
-                work_no++;
             }
         }
 

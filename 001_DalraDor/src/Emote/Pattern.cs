@@ -107,11 +107,11 @@ namespace DalraDor.Emote
 			{
 				return false;
 			}
-			if (!IsSaveSetList(p1.ds, p2.ds))
+			if (!IsSameSetList(p1.ds, p2.ds))
 			{
 				return false;
 			}
-			if (!IsSaveSetList(p1.shift, p2.shift))
+			if (!IsSameSetList(p1.shift, p2.shift))
 			{
 				return false;
 			}
@@ -121,7 +121,7 @@ namespace DalraDor.Emote
 		//============================================================================
 		// [protected] リスト同士の比較
 		//============================================================================
-		bool IsSaveSetList(List<DifVarSet> p1, List<DifVarSet> p2)
+		bool IsSameSetList(List<DifVarSet> p1, List<DifVarSet> p2)
 		{
 			// A null list never matches, not even another null, so patterns with a null ds or
 			// shift are never deduplicated.
@@ -151,7 +151,7 @@ namespace DalraDor.Emote
 		{
 			// All four fields must match exactly; the floats use ==, so values that differ only by
 			// rounding are distinct.
-			if (p1.@var != p2.@var)
+			if (p1.var != p2.var)
 			{
 				return false;
 			}

@@ -310,13 +310,13 @@ namespace DalraDor.Emote
 			
 			// 偏角
 			for (int i=0; i<mi.inerLR.Count; ++i) {
-				if (!IsExistinerLR( mi.inerLR[i].target )) {   // 登録されていない
+				if (!IsExistInerLR( mi.inerLR[i].target )) {   // 登録されていない
 					INER iner = new INER();
 					iner.var = mi.inerLR[i].target;
 					iner.var_sjis =  mi.inerLR[i].target;
 					
 					if (lpManage != null) {
-						iner.pos = iner.before = lpManage.Get2( mi.inerLR[i].target );
+						iner.pos = iner.before = lpManage.GetWithOffset( mi.inerLR[i].target );
 					}
 					else {
 						iner.pos = 0;
@@ -331,7 +331,7 @@ namespace DalraDor.Emote
 					iner.var = mi.inerUD[i].target;
 					iner.var_sjis = mi.inerUD[i].target;
 					if (lpManage != null) {
-						iner.pos = iner.before = lpManage.Get2( mi.inerUD[i].target );
+						iner.pos = iner.before = lpManage.GetWithOffset( mi.inerUD[i].target );
 					}
 					else {
 						iner.pos = 0;
@@ -348,7 +348,7 @@ namespace DalraDor.Emote
 					list.Add( key.Value[i] );
 				}
 				// Dictionary.Add throws if the label is already in ListLV, such as after a second
-				// Regist with a different script, unless ClearInertiaLebel ran first.
+				// Regist with a different script, unless ClearInertiaLabel ran first.
 				ListLV.Add( key.Key , list );
 			}
 			
@@ -371,7 +371,7 @@ namespace DalraDor.Emote
 					}
 					
 					if (lpManage != null) {
-						c.pos = c.before = lpManage.Get2( c.target );
+						c.pos = c.before = lpManage.GetWithOffset( c.target );
 					}
 					else {
 						c.before = 0;
@@ -446,7 +446,7 @@ namespace DalraDor.Emote
 			if (dwBeforeFrame == 0) {   // 初回
 				// On the first call after construction, Clear or Reset, the previous frame is set
 				// one behind, so exactly one step runs.
-				dwBeforeFrame = (UInt32)(frame - 1);
+				dwBeforeFrame = frame - 1;
 			}
 			
 			// 偏角の設定
@@ -489,7 +489,7 @@ namespace DalraDor.Emote
 			if (bEff != enable) {
 				for (int i=0; i< ListLR.Count; ++i) {
 					if (lpManage != null) {
-						ListLR[i].before = ListLR[i].pos = lpManage.Get2( ListLR[i].var_sjis );
+						ListLR[i].before = ListLR[i].pos = lpManage.GetWithOffset( ListLR[i].var_sjis );
 					}
 					else {
 						ListLR[i].pos = 0;
@@ -498,7 +498,7 @@ namespace DalraDor.Emote
 				}
 				for (int i=0; i< ListUD.Count; ++i) {
 					if (lpManage != null) {
-						ListUD[i].before = ListUD[i].pos = lpManage.Get2( ListUD[i].var_sjis );
+						ListUD[i].before = ListUD[i].pos = lpManage.GetWithOffset( ListUD[i].var_sjis );
 					}
 					else {
 						ListUD[i].pos = 0;
@@ -507,7 +507,7 @@ namespace DalraDor.Emote
 				}
 				for (int i=0; i< Cooper.Count; ++i) {
 					if (lpManage != null) {
-						Cooper[i].before = Cooper[i].pos = lpManage.Get2( Cooper[i].target );
+						Cooper[i].before = Cooper[i].pos = lpManage.GetWithOffset( Cooper[i].target );
 					}
 					else {
 						Cooper[i].pos = 0;
@@ -584,7 +584,7 @@ namespace DalraDor.Emote
          * @note
          *	VarInertiaクラス
          ****************************************************************/
-        public void ClearInertiaLebel()
+        public void ClearInertiaLabel()
 		{
 			ListLV.Clear();
 		}
@@ -606,7 +606,7 @@ namespace DalraDor.Emote
          * @param[in]	label	:	ラベル名
          * @param[in]	var	:	追加する慣性変数
          ****************************************************************/
-        public void RegistInertiaLebel( string label , string var )
+        public void RegistInertiaLabel( string label , string var )
 		{
 			// ラベルが登録されているか
 			if (!ListLV.ContainsKey( label )) {   // 無い
@@ -853,7 +853,7 @@ namespace DalraDor.Emote
 				}
 				else {
 					// lpManage is used without a null check here, unlike the other paths.
-					Cooper[i].pos = lpManage.Get2( Cooper[i].target );
+					Cooper[i].pos = lpManage.GetWithOffset( Cooper[i].target );
 				}
 			}
 			
@@ -975,7 +975,7 @@ namespace DalraDor.Emote
          * @return
          *	既に慣性variに登録されているかどうか
          ****************************************************************/
-        private bool IsExistinerLR( string t )
+        private bool IsExistInerLR( string t )
 		{
 			for (int i=0; i< ListLR.Count; ++i) {
 				if (t == ListLR[i].var_sjis) {
@@ -1162,7 +1162,7 @@ namespace DalraDor.Emote
          * @param[in]	var	:	変数
          * @return	変数の値
          ****************************************************************/
-        public float Get2( string var )
+        public float GetWithOffset( string var )
 		{
 			float add = 0;
 			if ( VarMap.ContainsKey( var ) ) {
@@ -1173,7 +1173,7 @@ namespace DalraDor.Emote
 				return add;
 			}
 			
-			// Get2 returns the live value plus the stored extra offset; with no Variable, only the
+			// GetWithOffset returns the live value plus the stored extra offset; with no Variable, only the
 			// offset.
 			return lpVariable.GetVariable( var ) + add;
 		}
@@ -1398,7 +1398,7 @@ namespace DalraDor.Emote
 			}
 			
 			// The frame count is measured from the first Decode after Play, not from Play itself.
-			UInt32 nframe = (UInt32)(frame - dwStart);
+			UInt32 nframe = frame - dwStart;
 			
 			// 各変数に値を設定
 			string var;
@@ -1406,7 +1406,7 @@ namespace DalraDor.Emote
 			bool bRet = false;
 			// The loop runs until GetPos returns false, taking the i-th curve variable of the tag
 			// (counted from 1, as GetPos counts) at the frame count since playback started.
-			for (int i=1; lpSpline.GetPos( sTag , i , out var , (float)nframe , out pos ); ++i) {
+			for (int i=1; lpSpline.GetPos( sTag , i , out var , nframe , out pos ); ++i) {
 				VarInertia.MATERIAL m = lpIner.GetMaterial( var );
 				if (m == null) {   // 無いので無効
 					continue;
