@@ -66,7 +66,7 @@ public class Character
 	private VarInertia lpIner;
 	private VarSpline  lpSpline;
 	private VarWaiting lpWaiting;
-	private bool	 bFixFramelate;
+	private bool	 bFixFramerate;
 	private float	 fFrameCounter;
 	private bool	 bEnableEff;
 	private bool     bForceUpdate;
@@ -105,7 +105,7 @@ public class Character
 
 	private int attachSoundID;
 
-	private bool playLinkCharatcter = true;
+	private bool playLinkCharacter = true;
 
 	private Dictionary<string, int> InertiaLevel = new Dictionary<string, int>();
 	private Dictionary<string, bool> InertiaEnable = new Dictionary<string, bool>();
@@ -152,7 +152,7 @@ public Character(int deffade, InerSpline spline, int w, int h)
 		fHG3PosY = 0;
 		nHG3BaseAtt = 0;
 
-		bFixFramelate = false;
+		bFixFramerate = false;
 		fFrameCounter = 0.0f;
 
 		bEnableEff = true;
@@ -179,19 +179,10 @@ public Character(int deffade, InerSpline spline, int w, int h)
 		dwToneR = dwToneG = dwToneB = 100;
 		ColorMode = COLORMODE.COLOR_NORM;
 
-		{
-			var temp = EmoteConfig.Instance.GetInertiaLevelMap();
+		InertiaLevel = new Dictionary<string, int>(EmoteConfig.Instance.GetInertiaLevelMap());
+		InertiaEnable = new Dictionary<string, bool>(EmoteConfig.Instance.GetInertiaEnableMap());
 
-			InertiaLevel = new Dictionary<string, int>(temp);
-		}
-
-		{
-			var temp = EmoteConfig.Instance.GetInertiaEnableMap();
-
-			InertiaEnable = new Dictionary<string, bool>(temp);
-
-			ApplyConfig();
-		}
+		ApplyConfig();
 	}
 	~Character()
 	{
@@ -679,7 +670,7 @@ public Character(int deffade, InerSpline spline, int w, int h)
 							{
 								// Any moving interpolation other than a fade marks that a motion
 								// is in progress, for IsExistMot.
-								if( inter!=0 && bEnableEff==true )
+								if( inter!=Chain.INTER.FIX && bEnableEff==true )
 								{
 									bExistMot = true;
 								}
@@ -805,10 +796,10 @@ public Character(int deffade, InerSpline spline, int w, int h)
 		// The link is switched off for this one decode so the character's own new values are
 		// computed even while it mirrors another character. The flag is then put back. The decode
 		// does not force the end, so the changes move along their chains.
-		bool swap = playLinkCharatcter;
-		playLinkCharatcter = false;
+		bool swap = playLinkCharacter;
+		playLinkCharacter = false;
 		UpdateVars(lastDrawFrame, lastLipFrame, false);
-		playLinkCharatcter = swap;
+		playLinkCharacter = swap;
 		bForceUpdate = true;
 		bReset = false;
 	}
@@ -819,7 +810,7 @@ public Character(int deffade, InerSpline spline, int w, int h)
 	/// </summary>
 	public void SetBodyDif(List<string> dif, bool eff, bool force = false)
 	{
-		if( lpBodyInfo==null ) { MargeBodyDif(dif); return; }
+		if( lpBodyInfo==null ) { MergeBodyDif(dif); return; }
 
 		if( dif.Count==0 ) { lpBodyInfo.GetDefaultDif(dif); }
 
@@ -851,7 +842,7 @@ public Character(int deffade, InerSpline spline, int w, int h)
 						}
 						else
 						{
-							if( inter!=0 && bEnableEff==true ) { bExistMot=true; }
+							if( inter!=Chain.INTER.FIX && bEnableEff==true ) { bExistMot=true; }
 						}
 					}
 				}
@@ -896,14 +887,14 @@ public Character(int deffade, InerSpline spline, int w, int h)
 				}
 			}
 		}
-		MargeBodyDif( dif );
+		MergeBodyDif( dif );
 		bForceUpdate = true;
 	}
 	/// <summary>
 	/// "@" in a request keeps the channel's current value, or "1" when that channel has none yet.
 	/// Any other entry replaces the value.
 	/// </summary>
-	private void MargeBodyDif( List<string> dif )
+	private void MergeBodyDif( List<string> dif )
 	{
 		int n = Mathf.Max( dif.Count, vBody.Count);
 		List<string> after = new List<string>();
@@ -946,7 +937,7 @@ public Character(int deffade, InerSpline spline, int w, int h)
 		lastLipFrame = lipframe;
 		// A linked character copies the source's variables and returns early. Its own inertia,
 		// waiting, spline, blink and lip are not decoded while the link plays.
-		if( linkCharacter!=null && playLinkCharatcter)
+		if( linkCharacter!=null && playLinkCharacter)
 		{
 			lpVariable.Copy( linkCharacter.lpVariable );
 			lpVariable.Remap();
@@ -956,26 +947,26 @@ public Character(int deffade, InerSpline spline, int w, int h)
 		{
 			if (EmoteConfig.Instance.GetUpdateInertiaLevel() == true)
 			{
-				foreach (KeyValuePair<string, int> list in EmoteConfig.Instance.GetInertiaLevelMap())
+				foreach (KeyValuePair<string, int> level in EmoteConfig.Instance.GetInertiaLevelMap())
 				{
-					if (this.InertiaLevel.ContainsKey(list.Key))
+					if (this.InertiaLevel.ContainsKey(level.Key))
 					{
 						// Config levels are percentages. For example, 50 becomes an inertia force
 						// of 0.5.
-						float inertiaForce = list.Value * 0.01f;
-						lpIner.UpdateInertiaLevel(list.Key, inertiaForce);
-						this.InertiaLevel[list.Key] = list.Value;
+						float inertiaForce = level.Value * 0.01f;
+						lpIner.UpdateInertiaLevel(level.Key, inertiaForce);
+						this.InertiaLevel[level.Key] = level.Value;
 					}
 				}
 			}
 			if (EmoteConfig.Instance.GetUpdateInertiaEnable() == true)
 			{
-				foreach (KeyValuePair<string, bool> list in EmoteConfig.Instance.GetInertiaEnableMap())
+				foreach (KeyValuePair<string, bool> enable in EmoteConfig.Instance.GetInertiaEnableMap())
 				{
-					if (this.InertiaEnable.ContainsKey(list.Key))
+					if (this.InertiaEnable.ContainsKey(enable.Key))
 					{
-						lpIner.UpdateInertiaEnable(list.Key, list.Value);
-						this.InertiaEnable[list.Key] = list.Value;
+						lpIner.UpdateInertiaEnable(enable.Key, enable.Value);
+						this.InertiaEnable[enable.Key] = enable.Value;
 					}
 				}
 			}
@@ -1221,7 +1212,7 @@ public Character(int deffade, InerSpline spline, int w, int h)
 	public void UpdateInertiaInfo() {
 		ResetInertiaInfo();
 	}
-	public void SetFixFramelate(bool f) { bFixFramelate = f; }
+	public void SetFixFramerate(bool f) { bFixFramerate = f; }
 	public void MoveFrame(float m) { fFrameCounter += m; }
 	public DifInfo.AttPt GetAttribute(int no)
 	{
@@ -1588,22 +1579,22 @@ public Character(int deffade, InerSpline spline, int w, int h)
 
 			if (emoteInstance != null)
 			{
-				foreach (KeyValuePair<string, int> list in emoteInstance.GetInertiaLevelMap())
+				foreach (KeyValuePair<string, int> level in emoteInstance.GetInertiaLevelMap())
 				{
-					if (this.InertiaLevel.ContainsKey(list.Key))
+					if (this.InertiaLevel.ContainsKey(level.Key))
 					{
-						float inertiaForce = list.Value * 0.01f;
-						lpIner.UpdateInertiaLevel(list.Key, inertiaForce);
-						this.InertiaLevel[list.Key] = list.Value;
+						float inertiaForce = level.Value * 0.01f;
+						lpIner.UpdateInertiaLevel(level.Key, inertiaForce);
+						this.InertiaLevel[level.Key] = level.Value;
 					}
 				}
 
-				foreach (KeyValuePair<string, bool> list in emoteInstance.GetInertiaEnableMap())
+				foreach (KeyValuePair<string, bool> enable in emoteInstance.GetInertiaEnableMap())
 				{
-					if (this.InertiaEnable.ContainsKey(list.Key))
+					if (this.InertiaEnable.ContainsKey(enable.Key))
 					{
-						lpIner.UpdateInertiaEnable(list.Key, list.Value);
-						this.InertiaEnable[list.Key] = list.Value;
+						lpIner.UpdateInertiaEnable(enable.Key, enable.Value);
+						this.InertiaEnable[enable.Key] = enable.Value;
 					}
 				}
 			}
@@ -1759,7 +1750,7 @@ public Character(int deffade, InerSpline spline, int w, int h)
 	public void LinkAnimation(Character src) { linkCharacter = src; }
 	public void PlayLinkAnimation(bool play)
 	{
-		playLinkCharatcter = play;
+		playLinkCharacter = play;
 	}
 
 	public void SetClipRect(Rect clipRect)
@@ -1793,10 +1784,7 @@ public Character(int deffade, InerSpline spline, int w, int h)
 			int i;
 			for (i = 0; i < motList.Count; i++)
 			{
-				var temp = motList[i];
-
-				byte[] fileImage = temp.GetBuffer();
-				fileList[i] = fileImage;
+				fileList[i] = motList[i].GetBuffer();
 			}
 
 			if (playerObject == null)
@@ -2061,7 +2049,7 @@ public Character(int deffade, InerSpline spline, int w, int h)
 				{
 					if( lpPlayer!=null )
 					{
-						float v = (float)lpVarManage.Get( name );
+						float v = lpVarManage.Get( name );
 						value[0] = v;
 						oldflag = false;
 					}
@@ -2108,23 +2096,23 @@ public Character(int deffade, InerSpline spline, int w, int h)
 				// Levels and enables are registered again from the dif info, then overridden by
 				// the config values for the keys this character tracks.
 				lpIner.ClearInertiaLabel();
-				Inertia Leveldata = lpDifInfo.GetInertiaInfo();
+				Inertia levelData = lpDifInfo.GetInertiaInfo();
 
-				if (Leveldata != null)
+				if (levelData != null)
 				{
-					foreach(KeyValuePair<string, List<string>> list in Leveldata.inerLV)
+					foreach(KeyValuePair<string, List<string>> label in levelData.inerLV)
 					{
-						for (int j = 0; j < list.Value.Count; j++)
+						for (int j = 0; j < label.Value.Count; j++)
 						{
-							lpIner.RegistInertiaLabel(list.Key, list.Value[j]);
+							lpIner.RegistInertiaLabel(label.Key, label.Value[j]);
 						}
 					}
 
-					foreach (KeyValuePair<string, List<string>> list in Leveldata.inerEnable)
+					foreach (KeyValuePair<string, List<string>> label in levelData.inerEnable)
 					{
-						for (int j = 0; j < list.Value.Count; j++)
+						for (int j = 0; j < label.Value.Count; j++)
 						{
-							lpIner.RegistInertiaEnable(list.Key,list.Value[j]);
+							lpIner.RegistInertiaEnable(label.Key,label.Value[j]);
 						}
 					}
 
@@ -2132,23 +2120,23 @@ public Character(int deffade, InerSpline spline, int w, int h)
 
 					if (emoteInstance != null)
 					{
-						foreach (KeyValuePair<string, int> list in emoteInstance.GetInertiaLevelMap())
+						foreach (KeyValuePair<string, int> level in emoteInstance.GetInertiaLevelMap())
 						{
-							if (this.InertiaLevel.ContainsKey(list.Key))
+							if (this.InertiaLevel.ContainsKey(level.Key))
 							{
-								float inertiaForce = list.Value * 0.01f;
+								float inertiaForce = level.Value * 0.01f;
 
-								lpIner.UpdateInertiaLevel(list.Key, inertiaForce);
-								this.InertiaLevel[list.Key] = list.Value;
+								lpIner.UpdateInertiaLevel(level.Key, inertiaForce);
+								this.InertiaLevel[level.Key] = level.Value;
 							}
 						}
 
-						foreach (KeyValuePair<string, bool> list in emoteInstance.GetInertiaEnableMap())
+						foreach (KeyValuePair<string, bool> enable in emoteInstance.GetInertiaEnableMap())
 						{
-							if (this.InertiaEnable.ContainsKey(list.Key))
+							if (this.InertiaEnable.ContainsKey(enable.Key))
 							{
-								lpIner.UpdateInertiaEnable(list.Key, list.Value);
-								this.InertiaEnable[list.Key] = list.Value;
+								lpIner.UpdateInertiaEnable(enable.Key, enable.Value);
+								this.InertiaEnable[enable.Key] = enable.Value;
 							}
 						}
 					}
@@ -2171,11 +2159,11 @@ public Character(int deffade, InerSpline spline, int w, int h)
 		{
 			lpIner.Clear();
 
-			Inertia IerConfig = lpDifInfo.GetInertiaInfo();
+			Inertia inertiaInfo = lpDifInfo.GetInertiaInfo();
 
-			if (IerConfig != null)
+			if (inertiaInfo != null)
 			{
-				lpIner.Regist(IerConfig);
+				lpIner.Regist(inertiaInfo);
 			}
 
 		}

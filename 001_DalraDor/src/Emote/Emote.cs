@@ -291,7 +291,7 @@ namespace DalraDor.Emote {
         private uint dwFadeStartFrame = 0;
 
         private int lpDepth = 0;
-        private bool bFixFramelate = false;
+        private bool bFixFramerate = false;
         private InerSpline lpSpline = null;
 
         private bool bDrawn = false;
@@ -315,7 +315,7 @@ namespace DalraDor.Emote {
             bStartFade = false;
             dwDefFadeFrame = deffade;
             dwFadeFrame = deffade;
-            bFixFramelate = false;
+            bFixFramerate = false;
             lpSpline = spline;
             bDrawn = false;
             dwDrawnFrame = 0;
@@ -358,7 +358,7 @@ namespace DalraDor.Emote {
             c.bank = bank;
             c.pri = 0;
             c.ch = new Character(dwDefFadeFrame, lpSpline, dwWidth, dwHeight);
-            c.ch.SetFixFramelate(bFixFramelate);
+            c.ch.SetFixFramerate(bFixFramerate);
             Bank.Add(c);
             bUpdate = true;
         }
@@ -695,11 +695,11 @@ namespace DalraDor.Emote {
         }
 
         //フレームレート固定
-        public void SetFixFramelate(bool f) {
-            bFixFramelate = f;
+        public void SetFixFramerate(bool f) {
+            bFixFramerate = f;
             for (var i = 0; i < Bank.Count; i++) {
                 if (Bank[i].ch != null) {
-                    Bank[i].ch.SetFixFramelate(bFixFramelate);
+                    Bank[i].ch.SetFixFramerate(bFixFramerate);
                 }
             }
         }

@@ -25,7 +25,7 @@ namespace DalraDor.Emote
         private Dictionary<int,BANKINFO> mBank = new Dictionary<int, BANKINFO>();
         private int lpDepth;
 
-        private bool bFixFramelate;     //!< フレームレート固定
+        private bool bFixFramerate;     //!< フレームレート固定
         private bool bFlipPriority;     //!< 表示の境界条件
         private uint dwDrawnFrame;      //!< 表示済みフレーム
 
@@ -45,7 +45,7 @@ namespace DalraDor.Emote
             this.lpViewInfo = LoadInfoFromJson();
             this.dwWidth = 0;
             this.dwHeight = 0;
-            this.bFixFramelate = false;
+            this.bFixFramerate = false;
             this.bFlipPriority = false;
             this.dwDrawnFrame = 0;
 
@@ -633,12 +633,12 @@ namespace DalraDor.Emote
             }
         }
 
-        public void SetFixFramelate(bool f)
+        public void SetFixFramerate(bool f)
         {
-            this.bFixFramelate = f;
+            this.bFixFramerate = f;
             foreach (BANKINFO k in mBank.Values)
             {
-                (k.lpch).SetFixFramelate(this.bFixFramelate);
+                (k.lpch).SetFixFramerate(this.bFixFramerate);
             }
         }
 
