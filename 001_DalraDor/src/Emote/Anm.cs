@@ -242,8 +242,8 @@ namespace DalraDor.Emote
                 {
                     // The level data is sampled on the timer from DalraDor, not on the frame
                     // passed in; SetPlv and PlayLip set its start on that same timer.
-                    uint frame2 = SingletonMonoBehaviour<DalraDor>.Instance.FpsTimer.GetTime();
-                    int cnt = lpMotLipPlv.GetLevelArr(frame2, LevelArr);
+                    uint timerFrame = SingletonMonoBehaviour<DalraDor>.Instance.FpsTimer.GetTime();
+                    int cnt = lpMotLipPlv.GetLevelArr(timerFrame, LevelArr);
 
                     SetLevelArrPlv(LevelArr, cnt);
                 }
@@ -789,7 +789,7 @@ namespace DalraDor.Emote
             }
         }
 
-        //口パクのレベル設定piece
+        //口パクのレベル設定(PLV)
         public void SetLevelArrPlv(int[] lv, int cnt)
         {
             if (lv == null || cnt <= 1)
@@ -1019,7 +1019,7 @@ namespace DalraDor.Emote
         }
 
         //変数ポインタのみコピー
-        public void CopyValiables(global::Emote.Core.EmotePlayer dstPlayer)
+        public void CopyVariables(global::Emote.Core.EmotePlayer dstPlayer)
         {
             lpVariable.Remap(dstPlayer);
         }

@@ -383,8 +383,8 @@ namespace DalraDor.Emote
 
 			// x and y offsets follow the portrait scale but z does not. For example, x = 100 with
 			// fScaleX 0.5 gives 50.
-			pt.x = (int)((float)Attribute[no].x * fScaleX);
-			pt.y = (int)((float)Attribute[no].y * fScaleY);
+			pt.x = (int)(Attribute[no].x * fScaleX);
+			pt.y = (int)(Attribute[no].y * fScaleY);
 			pt.z = Attribute[no].z;
 
 			return pt;
@@ -874,11 +874,11 @@ namespace DalraDor.Emote
 				{
 					// その行にある全ての差分パターンを配置同値リストに格納する
 					et.GetNodeArray(it, out strs);
-					// Every value after the first field is a delay, and each is added as its own
-					// entry for that pattern.
+					// Every value after the first field is a value of that variable, and each is
+					// added as its own entry.
 					for(int i=1; i<strs.Length; i++) {
-						float delay = float.Parse(strs[i], CultureInfo.InvariantCulture);
-						Same.ApendSamePattern(strs[0], delay);
+						float value = float.Parse(strs[i], CultureInfo.InvariantCulture);
+						Same.ApendSamePattern(strs[0], value);
 					}
 					it++;
 				}
@@ -899,13 +899,13 @@ namespace DalraDor.Emote
 					string[] strs;
 
 					et.GetNodeArray(it, out strs);
-					// Start lines need a name, a delay and a coefficient. Shorter lines are
+					// Start lines need a name, a value and its replacement. Shorter lines are
 					// skipped.
 					if (strs.Length >= 3)
 					{
-						float delay = float.Parse(strs[1], CultureInfo.InvariantCulture);
-						float coeff = float.Parse(strs[2], CultureInfo.InvariantCulture);
-						Start.ApendStartPattern(strs[0], delay, coeff);
+						float value = float.Parse(strs[1], CultureInfo.InvariantCulture);
+						float replacement = float.Parse(strs[2], CultureInfo.InvariantCulture);
+						Start.ApendStartPattern(strs[0], value, replacement);
 					}
 				}
 				count++;
@@ -1101,15 +1101,15 @@ namespace DalraDor.Emote
 						int	col	= int.Parse(strs[0]) - 1;
 
 						LipTable pLip;
-						int del = 0;
+						int index = 0;
 						// This scans the column's tables in order, and only the first table whose
 						// dif matches gets the external variable.
-						while( (pLip = GetLipTable(col, del)) != null){
+						while( (pLip = GetLipTable(col, index)) != null){
 							if(pLip.dif == strs[1]){
 								pLip.exvar = strs[2];
 								break;
 							}
-							del++;
+							index++;
 						}
 					}
 					it++;

@@ -143,10 +143,10 @@ namespace DalraDor.Emote {
                 return;
             }
             foreach (string key in WaitNode.Keys) {
-                Waiting.Node Node = WaitNode[key];
+                Waiting.Node node = WaitNode[key];
                 if (!NowInfo.ContainsKey(key)) {
                     INFO i = new INFO();
-                    i.info = Node;
+                    i.info = node;
                     i.pos = 0;
                     i.tag = tag;
                     i.var = key;
@@ -161,7 +161,7 @@ namespace DalraDor.Emote {
                         o.before.tag = i.tag;
                         o.before.var = i.var;
                         o.before.base_frame = i.base_frame;
-                        o.after.info = Node;
+                        o.after.info = node;
                         o.after.pos = i.pos;
                         o.after.tag = tag;
                         o.after.var = key;
@@ -175,7 +175,7 @@ namespace DalraDor.Emote {
                         o.before.tag = i.tag;
                         o.before.var = i.var;
                         o.before.base_frame = i.base_frame;
-                        o.after.info = Node;
+                        o.after.info = node;
                         o.after.pos = i.pos;
                         o.after.tag = tag;
                         o.after.var = key;
@@ -255,12 +255,12 @@ namespace DalraDor.Emote {
             } else if (n.arg == Waiting.ARG.ARG_COS1) {
                 // COS1 starts at -m and rises to +p at mid-cycle. COS2 starts at +p and falls to
                 // -m. Both divide by n.frame, so a zero-length node yields a non-number.
-                double p2 = (double)frame / (double)n.frame;
+                double p2 = (double)frame / n.frame;
                 double z = n.m + n.p;
                 p2 *= 2.0 * Math.PI;
                 p = ((-System.Math.Cos(p2)) + 1.0) * 0.5 * z - n.m;
             } else if (n.arg == Waiting.ARG.ARG_COS2) {
-                double p2 = (double)frame / (double)n.frame;
+                double p2 = (double)frame / n.frame;
                 double z = n.m + n.p;
                 p2 *= 2.0 * Math.PI;
                 p = ((System.Math.Cos(p2)) - 1.0) * 0.5 * z + n.p;
@@ -468,7 +468,7 @@ namespace DalraDor.Emote {
                 }
                 // If dwFadeFrame is 0, this division gives a non-number, the comparison is false,
                 // and the fade never ends on its own. SkipEff clears it.
-                if (((float)fFade / (float)dwFadeFrame) >= 1.0f) {
+                if (((float)fFade / dwFadeFrame) >= 1.0f) {
                     bExecFade = false;
                 } else {
                     return true;
@@ -1006,8 +1006,8 @@ namespace DalraDor.Emote {
             }
             dwTexSize = tex;
 
-            fU = (float)dwWidth / (float)dwTexSize;
-            fV = (float)dwHeight / (float)dwTexSize;
+            fU = (float)dwWidth / dwTexSize;
+            fV = (float)dwHeight / dwTexSize;
         }
 
         //テクスチャ作成

@@ -42,7 +42,7 @@ namespace DalraDor.Emote
             var config = SingletonClass<EmoteConfig>.Instance;
 
             // 1.07
-            this.lpViewInfo = LoadInfoFromJson();
+            this.lpViewInfo = LoadInfoFromFile();
             this.dwWidth = 0;
             this.dwHeight = 0;
             this.bFixFramerate = false;
@@ -73,7 +73,7 @@ namespace DalraDor.Emote
         }
 
         // viewinfoデータをロードする
-        public ViewInfo LoadInfoFromJson()
+        public ViewInfo LoadInfoFromFile()
         {
             // バッファへ読み込む
             byte[] ary = SingletonClass<FileManager>.Instance.ReadBytes("M2CONFIG", "ViewInfo.dat");

@@ -377,7 +377,7 @@ namespace DalraDor.Emote
             {
                 return false;
             }
-            var temp = n[s];
+            var node = n[s];
             for (int j = 0; j < set.varset.Count; j++)
             {
                 if (set.varset[j].var == s)
@@ -429,21 +429,21 @@ namespace DalraDor.Emote
                         rest = SelectArea(set.varset[j].time);
                     }
 
-                    // temp is the same object stored in n, so these writes show through n[s].
-                    temp.arg = set.varset[j].arg;
-                    temp.frame = (int)rest;
-                    temp.m = resm;
-                    temp.p = resp;
-                    temp.dir = set.varset[j].dir;
+                    // node is the same object stored in n, so these writes show through n[s].
+                    node.arg = set.varset[j].arg;
+                    node.frame = (int)rest;
+                    node.m = resm;
+                    node.p = resp;
+                    node.dir = set.varset[j].dir;
                     if (set.varset[j].dir)
                     {
-                        temp.sr = 0.0f;
+                        node.sr = 0.0f;
                     }
                     else
                     {
-                        temp.sr = Mathf.PI;
+                        node.sr = Mathf.PI;
                     }
-                    temp.mt = set.varset[j].mt;
+                    node.mt = set.varset[j].mt;
                     return true;
                 }
             }
@@ -643,10 +643,10 @@ namespace DalraDor.Emote
             {
                 return 0.0f;
             }
-            int asm = UnityEngine.Random.Range(0, max);
-            float hab = a.m[asm].max - a.m[asm].min;
+            int index = UnityEngine.Random.Range(0, max);
+            float width = a.m[index].max - a.m[index].min;
             // ランダム選択
-            return (UnityEngine.Random.value * hab) + a.m[asm].min;
+            return (UnityEngine.Random.value * width) + a.m[index].min;
         }
 
         //============================================================================
@@ -656,16 +656,15 @@ namespace DalraDor.Emote
         {
             for (int i = 0; i < v.Count; i++)
             {
-                // The match flag is set when the ranges differ: true means mismatch. An equal
-                // area's id is returned, or 0 when none is found.
+                // An equal area's id is returned, or 0 when none is found.
                 if (v[i].m.Count != a.m.Count) continue;
-                bool match = false;
+                bool mismatch = false;
                 for (int j = 0; j < v[i].m.Count; j++)
                 {
-                    if (v[i].m[j].min != a.m[j].min) { match = true; break; }
-                    if (v[i].m[j].max != a.m[j].max) { match = true; break; }
+                    if (v[i].m[j].min != a.m[j].min) { mismatch = true; break; }
+                    if (v[i].m[j].max != a.m[j].max) { mismatch = true; break; }
                 }
-                if (!match)
+                if (!mismatch)
                 {
                     return v[i]._id;
                 }
