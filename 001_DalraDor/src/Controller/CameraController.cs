@@ -120,10 +120,7 @@ namespace DalraDor.Controller
 
 			if( camera != null )
 			{
-				if(camera != null)
-				{
-					cameraManager.Remove(camera);
-				}
+				cameraManager.Remove(camera);
 				camera.Dispose();
 			}
 		}

@@ -7,9 +7,9 @@ using UnityEngine;
 namespace DalraDor
 {
     /// <summary>
-    /// The game's main MonoBehaviour and the start of part 001: it mounts the packages, creates the
-    /// game's services, its portrait layer, developer tools and camera controller, and runs the
-    /// portraits and the cameras' motions each frame. The game's scripts reach them through it.
+    /// The game's main MonoBehaviour: it mounts the packages, creates the game's services, its
+    /// portrait layer, developer tools and camera controller, and runs the portraits and the
+    /// cameras' motions each frame. The game's scripts reach them through it.
     /// </summary>
     public class DalraDor : SingletonMonoBehaviour<DalraDor>
     {
