@@ -24,7 +24,7 @@ namespace AssSubtitleRuntimePatch
 
         /// <summary>
         /// Does nothing unless the name normalizes to something and a subtitle script is found.
-        /// Only then is an overlay this plane may already have torn down, so a plane never has two
+        /// Only then is any overlay this plane already has torn down, so a plane never has two
         /// drivers.
         /// </summary>
         public static void AttachMovieSubtitle(object videoPlane, string movieName, int cancelFlag)
@@ -554,7 +554,7 @@ namespace AssSubtitleRuntimePatch
             if (!fallbackClockLogged)
             {
                 fallbackClockLogged = true;
-                UnityEngine.Debug.LogWarning("[AssSubtitleRuntimePatch] Using fallback subtitle clock.");
+                Debug.LogWarning("[AssSubtitleRuntimePatch] Using fallback subtitle clock.");
             }
             // Unscaled seconds are converted to milliseconds. For example, 2.5 s after the
             // fallback starts this gives 2500.
@@ -586,7 +586,7 @@ namespace AssSubtitleRuntimePatch
             }
             catch (Exception ex)
             {
-                UnityEngine.Debug.LogWarning("[AssSubtitleRuntimePatch] Failed to query movie time: " + ex.Message);
+                Debug.LogWarning("[AssSubtitleRuntimePatch] Failed to query movie time: " + ex.Message);
             }
 
             return 0L;
@@ -613,7 +613,7 @@ namespace AssSubtitleRuntimePatch
             }
             catch (Exception ex)
             {
-                UnityEngine.Debug.LogWarning("[AssSubtitleRuntimePatch] Failed to query movie play state: " + ex.Message);
+                Debug.LogWarning("[AssSubtitleRuntimePatch] Failed to query movie play state: " + ex.Message);
             }
 
             return true;
@@ -827,9 +827,9 @@ namespace AssSubtitleRuntimePatch
             {
                 if (readyBuffer != null && readyBuffer.Length == workerBuffer.Length)
                 {
-                    byte[] oldMain = readyBuffer;
+                    byte[] staleFrame = readyBuffer;
                     readyBuffer = workerBuffer;
-                    workerBuffer = oldMain;
+                    workerBuffer = staleFrame;
                     return;
                 }
 
