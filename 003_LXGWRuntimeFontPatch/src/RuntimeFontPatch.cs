@@ -159,9 +159,8 @@ namespace LXGWRuntimeFontPatch
         public static void SetBilingualMessageWindowVisible(bool visible)
         {
             messageWindowVisible = visible;
-            // Layers are saved and read in this order: the 10-scaled floor, the default of 30,
-            // then the running maximum of novel sizes seen; a size set here lasts until the next
-            // clear.
+            // Only the overlay's visibility follows the message window; its text and font size
+            // are kept.
             RefreshOriginalTextOverlay();
         }
 
