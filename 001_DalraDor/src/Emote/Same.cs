@@ -70,16 +70,16 @@ namespace DalraDor.Emote
 			var last_diff = Mathf.Abs(target - v);
 			for (int i = 0; i < sameMap[var].Count; i++)
 			{
-				var sab = sameMap[var][i];
-				var diff = Mathf.Abs(target - sab);
+				var candidate = sameMap[var][i];
+				var diff = Mathf.Abs(target - candidate);
 				if (diff < last_diff)
 				{
-					result = sab;
+					result = candidate;
 					last_diff = diff;
 				}
-				else if (diff == last_diff && sab < result)
+				else if (diff == last_diff && candidate < result)
 				{
-					result = sab;
+					result = candidate;
 					last_diff = diff;
 				}
 			}
