@@ -70,7 +70,6 @@ namespace DalraDor.Emote
             this.bEnable = true;
             this.bInterleaving = false;
             ResetChSetting(this.Default);
-            this.bInterleaving = false;
             foreach (string key in new List<string>(InertiaLevel.Keys))
             {
                 InertiaLevel[key] = 100;

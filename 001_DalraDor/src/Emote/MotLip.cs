@@ -11,10 +11,6 @@ namespace DalraDor.Emote
 		{
 			this.lpLPBContainer = null;
 			this.lpDBTContainer = null;
-			// The fMin and fMax pair is assigned twice; only the second pair (0 to 50) is in
-			// effect once the constructor returns.
-			this.fMin = 0f;
-			this.fMax = 5f;
 			this.fMin = 0f;
 			this.fMax = 50f;
 			this.lpArr = null;
