@@ -1836,7 +1836,7 @@ public Character(int deffade, InerSpline spline, int w, int h)
 			// fixed defaults. Every dif channel starts from its "0" set.
 			if( lpVarManage!=null && reset_var==true )
 			{
-				if( reset_var==true ) { lpVarManage.Clear(); }
+				lpVarManage.Clear();
 				if( lpDifInfo!=null )
 				{
 					string name;
